@@ -8,6 +8,7 @@
  * pipe write fail.
  */
 using System.Diagnostics;
+using System.IO;
 using System.Globalization;
 using System.Windows.Media.Imaging;
 using LorlaRa.Engine;

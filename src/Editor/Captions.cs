@@ -81,8 +81,8 @@ public sealed class Captions
     /// </summary>
     public static Position Spot(Position p, double? height, CaptionStyle style) => p switch
     {
-        Position.Middle => style.Placement == CaptionPlacement.Opaque ? Position.Top : Position.Middle,
-        Position.Custom when height is double h => style.Placement == CaptionPlacement.Opaque
+        Position.Middle => style.Placement == Placement.Bar ? Position.Top : Position.Middle,
+        Position.Custom when height is double h => style.Placement == Placement.Bar
             ? h < 0.5 ? Position.Bottom : Position.Top : Position.Custom,
         Position.Custom => Position.Top,
         _ => p,
@@ -580,9 +580,9 @@ public sealed class Captions
     }
 
     /// The words grouped together and the words placed at their own time.
-    public List<(int, int)> Groups(int lo, int hi)
+    public List<(int From, int To)> Groups(int lo, int hi)
     {
-        var ends = new List<(int, int)>();
+        var ends = new List<(int From, int To)>();
         for (int i = lo; i < hi; i++)
         {
             // A word with J set extends the previous range, but the word at lo always opens a
@@ -1147,10 +1147,10 @@ public sealed class Captions
         string text = AssColor(s.TextColor).TrimEnd('&');
         // Boxed output uses BorderStyle 3, an opaque box; otherwise it uses 1, an outline with a
         // shadow.
-        bool boxed = s.Placement == CaptionPlacement.Opaque || s.Background == Background.Box;
+        bool boxed = s.Placement == Placement.Bar || s.Background == Background.Box;
         // The box is fully opaque for the opaque placement, follows BoxOpacity for a box
         // background, and is half clear otherwise.
-        string box = AssColor(s.BoxColor, boxed ? 1 - (s.Placement == CaptionPlacement.Opaque ? 1 : s.BoxOpacity) : 0.5).TrimEnd('&');
+        string box = AssColor(s.BoxColor, boxed ? 1 - (s.Placement == Placement.Bar ? 1 : s.BoxOpacity) : 0.5).TrimEnd('&');
         string border = boxed ? box : "&H00000000";
         int style = boxed ? 3 : 1;
         // Sizes scale with the font: at size 40 a box pads 6, an outline is 3, a shadow is 2 and

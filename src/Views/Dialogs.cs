@@ -74,7 +74,7 @@ internal static class Dialogs
             Padding = new Thickness(24),
             Child = UI.Stack(10,
                 UI.Title(title, 17),
-                UI.Text(detail, 14, foreground: UI.Secondary),
+                UI.Text(detail, 14, color: UI.Secondary),
                 new Border { Height = 8 },
                 buttonRow),
         };

@@ -251,7 +251,7 @@ internal sealed class EditorTimeline : FrameworkElement
         List<(int, double, double, string, int, bool, double)> cells = [];
         // Grouped marks are edited against the spoken source; everything else works on the
         // displayed transcript.
-        var source = editor.TapAlong?.D ?? editor.Captions;
+        var source = editor.TapAlong?.Before ?? editor.Captions;
         // Falls back to the line's own segment when the source has no segment with that Id.
         var seg = source.Segments.FirstOrDefault(s => s.Id == c.Seg.Id) ?? c.Seg;
         var groups = editor.WordGroups(source);
@@ -262,7 +262,7 @@ internal sealed class EditorTimeline : FrameworkElement
         var lineStart = seg.Start - off;
         var lineEnd = source.LineEnd(seg, EditorModel.Clear) - off;
         // Each group's boundary time is the time of its first word, indexed from the segment's Id.
-        var times = groups.Select(g => source.Words[seg.Id + g.First].T - off).ToList();
+        var times = groups.Select(g => source.Words[seg.Id + g.Lo].T - off).ToList();
         // While a boundary is held, earlier boundaries are capped at the held time and later ones
         // raised to it, so the row stays in order as it is dragged past neighbours.
         if (drag == Part.Word && dragN == c.Number && wordK < times.Count)
@@ -303,7 +303,7 @@ internal sealed class EditorTimeline : FrameworkElement
         // The words row is 30 px tall, starting 30 px below the block's top, below the single text
         // line.
         var y = r.Y + 30;
-        var picked = editor.TapAlong?.K;
+        var picked = editor.TapAlong?.The;
         dc.PushClip(new RectangleGeometry(r, 7, 7));
         foreach (var (k, x, xe, text, n, tied, _) in WordCells(c, r))
         {
@@ -478,7 +478,7 @@ internal sealed class EditorTimeline : FrameworkElement
             // A boundary press without movement commits nothing; the group's first word index is
             // what gets its time.
             if (dragMoved && wordK < groups.Count)
-                editor.SetWordTime(dragN, groups[wordK].First, wordT);
+                editor.SetWordTime(dragN, groups[wordK].Lo, wordT);
             InvalidateVisual(); return;
         }
         // Select and Scrub gestures, and presses that never passed the jitter threshold, only

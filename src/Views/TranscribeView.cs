@@ -76,7 +76,7 @@ internal sealed class TranscribeView : Grid
             files => window.Dropped(files, false));
         empty.MaxWidth = 560;
 
-        openError = UI.Text("", 13, brush: UI.Orange, wrap: true);
+        openError = UI.Text("", 13, color: UI.Orange, wrap: true);
         openError.TextAlignment = TextAlignment.Center;
         openError.MaxWidth = 520;
         openError.HorizontalAlignment = HorizontalAlignment.Center;
@@ -101,7 +101,7 @@ internal sealed class TranscribeView : Grid
         stage = new VideoStage(model);
         timeline = new TimelineBar(model);
         timeText = UI.Text("", 13, FontWeights.Medium, UI.Secondary);
-        trimText = UI.Text("", 13, brush: UI.Secondary);
+        trimText = UI.Text("", 13, color: UI.Secondary);
         startHere = Small("Start here", model.SetStartHere, "Begin transcribing at the playhead");
         endHere = Small("End here", model.SetEndHere, "Stop transcribing at the playhead");
         wholeVideo = Small("Whole video", model.ResetTrim, "Transcribe the whole video");
@@ -174,7 +174,7 @@ internal sealed class TranscribeView : Grid
         nextSteps = new NextSteps(model);
         // Opening the editor hands it the video, captions, signing spans and how far transcription
         // got, then switches mode. It quietly returns if the video has gone.
-        transcript = new TranscriptPanel(model, editText: () =>
+        transcript = new TranscriptPanel(model, fixWords: () =>
         {
             var video = model.Video;
             if (video == null) return;
@@ -290,9 +290,9 @@ internal sealed class TranscribeView : Grid
                 // A Ready run, or any state with no transcript, gets the accent Start button. The
                 // label reads Start again when the run is not Ready, for example after a run that
                 // produced nothing.
-                if (model.Run == RunState.Ready || !model.HasTranscript)
+                if (model.Run == RunState.Idle || !model.HasTranscript)
                 {
-                    var start = Drive(model.Run == RunState.Ready ? "Start" : "Start again", "\uE768", model.Start);
+                    var start = Drive(model.Run == RunState.Idle ? "Start" : "Start again", "\uE768", model.Start);
                     // Start needs a loaded video and a ready recognition model, and no video may
                     // be loading.
                     start.IsEnabled = model.Video != null && model.ModelReady && model.LoadingVideo == null;
@@ -375,7 +375,7 @@ internal sealed class TranscribeView : Grid
         // Enter starts in the same cases where the accent Start button is shown: nothing playing,
         // a video loaded, and either a Ready run or no transcript yet.
         if (e.Key == Key.Enter && mods == ModifierKeys.None && !model.IsPlaying && model.Video != null
-            && (model.Run == RunState.Ready || !model.HasTranscript))
+            && (model.Run == RunState.Idle || !model.HasTranscript))
         {
             model.Start();
             return true;

@@ -154,13 +154,13 @@ internal sealed class TranscriptPanel : Border
         words.Text = model.HasTranscript ? $"{count} words" : "";
         copy.Visibility = model.HasTranscript ? Visibility.Visible : Visibility.Collapsed;
         emptyNote.Visibility = model.HasTranscript ? Visibility.Collapsed : Visibility.Visible;
-        emptyText.Text = model.Run is RunState.Downloading or RunState.Transcribing
+        emptyText.Text = model.Run is RunState.Running
             ? "Waiting for signing…"
             : "The text appears here while the video plays.";
 
         // Offered only once a run has finished or been cancelled, and only if there is text and a
         // loaded video to open the captions against.
-        fix.Visibility = model.Run is RunState.Done or RunState.Cancelled && model.HasTranscript && model.Video != null
+        fix.Visibility = model.Run is RunState.Finished or RunState.Stopped && model.HasTranscript && model.Video != null
             ? Visibility.Visible : Visibility.Collapsed;
 
         if (followEnd || model.IsPlaying)
