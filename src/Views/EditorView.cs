@@ -177,6 +177,344 @@ sealed class EditorView : Grid
     textBox.CaretIndex = text.Length;
   }
 
+  /// <summary>
+  /// Builds the three layers that share one cell - the card to open something, the loading panel,
+  /// and the document itself - and follows the model from then on: Changed runs Refresh, a new frame
+  /// goes straight to the picture, and a finished thumbnail repaints the timeline.
+  /// </summary>
+  public EditorView(EditorModel editor, Window window)
+  {
+    this.editor = editor;
+    this.window = window;
+
+    // Nothing open yet: the card's button goes through the model's open dialog, and files dropped
+    // on it are opened as they are.
+    emptyCard = StartCard.Build(
+      "\uED1E", "Edit captions",
+      "Open a video with its .srt or .ass captions, or a video on its own, and fix the words and timing while it plays.",
+      "Open video and captions…", "or drop them here",
+      () => editor.OpenCaptions(window), files => editor.Open(files, window));
+    emptyCard.MaxWidth = 560;
+    emptyMessage = UI.Text("", 13, color: UI.Orange);
+    emptyMessage.TextAlignment = TextAlignment.Center;
+    emptyMessage.MaxWidth = 520;
+    emptyMessage.HorizontalAlignment = HorizontalAlignment.Center;
+    // Refresh shows and hides the card through its parent, so the message goes with it.
+    var emptyStack = UI.Stack(12, emptyCard, emptyMessage);
+    emptyStack.HorizontalAlignment = HorizontalAlignment.Center;
+    emptyStack.VerticalAlignment = VerticalAlignment.Center;
+
+    loadingText = UI.Text("", 15, FontWeights.SemiBold, UI.Secondary);
+    loadingText.TextAlignment = TextAlignment.Center;
+    loadingPanel = UI.Stack(14, loadingText, new ProgressBar { IsIndeterminate = true, Width = 280, Height = 4 });
+    loadingPanel.HorizontalAlignment = HorizontalAlignment.Center;
+    loadingPanel.VerticalAlignment = VerticalAlignment.Center;
+
+    // The toolbar: the file, whether it's saved, undo and redo, the two modes, the advanced
+    // tools, the look and saving.
+    title = UI.Title("", 17);
+    title.TextWrapping = TextWrapping.NoWrap;
+    title.TextTrimming = TextTrimming.CharacterEllipsis;
+    title.MaxWidth = 420;
+    notSaved = new Border
+    {
+      Child = UI.Text("Not saved", 11, FontWeights.SemiBold, UI.Orange),
+      Padding = new Thickness(7, 2, 7, 2),
+      CornerRadius = new CornerRadius(8),
+      Background = new SolidColorBrush(Color.FromArgb(40, 255, 159, 10)),
+      ToolTip = "There are changes since the last save (Ctrl+S)"
+    };
+    undoButton = IconButton("\uE7A7", "Undo (Ctrl+Z)", editor.Undo);
+    redoButton = IconButton("\uE7A6", "Redo (Ctrl+Y)", editor.Redo);
+    // Click rather than Checked, so Refresh setting IsChecked doesn't switch the mode back.
+    simpleButton = new ToggleButton { Content = "Simple", Padding = new Thickness(12, 5, 12, 5), ToolTip = "The words and when each caption starts" };
+    advancedButton = new ToggleButton { Content = "Advanced", Padding = new Thickness(12, 5, 12, 5), ToolTip = "Exact times, frames, shifting and jumping" };
+    simpleButton.Click += (_, _) => SetAdvanced(false);
+    advancedButton.Click += (_, _) => SetAdvanced(true);
+    shiftButton = SmallButton("Shift", "\uE8AB", "Move captions earlier or later (Ctrl+I)", () => ShiftPopup().IsOpen = true);
+    jumpButton = SmallButton("Jump", "\uE8AD", "Go to a time (Ctrl+J)", () => JumpPopup().IsOpen = true);
+    lookButton = SmallButton("Look", "\uE790", "How the captions look on the video (Ctrl+L)", OpenLook);
+    // Saving puts the words still in the box away first, as the Save menu does.
+    saveButton = UI.Button("Save", () => { CommitDraft(); editor.Save(window); }, true, "\uE74E", 0, "Save the captions (Ctrl+S)");
+    saveMore = new Button { Content = UI.Glyph("\uE70D", 11), Padding = new Thickness(8, 9, 8, 9), ToolTip = "Save as .srt, .ass or text, or save the video with the captions" };
+    saveMore.Click += (_, _) => SaveMenu(saveMore).IsOpen = true;
+    var toolbar = UI.Row(8, title, notSaved, undoButton, redoButton, null,
+      UI.Row(0, simpleButton, advancedButton), shiftButton, jumpButton, lookButton, UI.Row(2, saveButton, saveMore));
+
+    // Saving the video, while it runs.
+    exportText = UI.Text("", 13, FontWeights.SemiBold, UI.Secondary, false);
+    exportText.VerticalAlignment = VerticalAlignment.Center;
+    exportBar = new ProgressBar { Maximum = 1, Height = 6, Margin = new Thickness(12, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
+    var cancelExport = SmallButton("Cancel", "\uE711", "Stop saving the video", editor.CancelExport);
+    exportPanel = new DockPanel { Margin = new Thickness(0, 10, 0, 0), Visibility = Visibility.Collapsed };
+    DockPanel.SetDock(exportText, Dock.Left);
+    DockPanel.SetDock(cancelExport, Dock.Right);
+    exportPanel.Children.Add(exportText);
+    exportPanel.Children.Add(cancelExport);
+    exportPanel.Children.Add(exportBar);
+
+    // The video, and the caption over it as the saved video would show it. PlaceVideo sizes and
+    // places all four whenever the box or the caption changes.
+    picture = new Image { Stretch = Stretch.Fill };
+    captionImage = new Image { Stretch = Stretch.Fill, IsHitTestVisible = false };
+    dragOutline = new Border
+    {
+      BorderBrush = new SolidColorBrush(Color.FromArgb(160, 255, 255, 255)),
+      BorderThickness = new Thickness(1),
+      CornerRadius = new CornerRadius(6),
+      IsHitTestVisible = false,
+      Visibility = Visibility.Collapsed
+    };
+    // A transparent background, so the whole band takes the mouse even where nothing is drawn.
+    captionHit = new Border
+    {
+      Background = Brushes.Transparent,
+      Cursor = Cursors.SizeNS,
+      ToolTip = "Drag to move the captions. Double-click to change the words, right-click for the color."
+    };
+    // A double click goes to the words of the caption on screen; a single press starts a drag.
+    captionHit.MouseLeftButtonDown += (sender, e) =>
+    {
+      if (e.ClickCount < 2) { CaptionDragStart(sender, e); return; }
+      if (editor.LineAtPlayhead is { } at && at != editor.Selection) editor.Select(at, seek: false);
+      FocusText();
+      e.Handled = true;
+    };
+    captionHit.MouseMove += CaptionDragMove;
+    captionHit.MouseLeftButtonUp += CaptionDragEnd;
+    captionHit.MouseRightButtonUp += (_, e) =>
+    {
+      if (editor.LineAtPlayhead is { } at && at != editor.Selection) editor.Select(at, seek: false);
+      if (editor.Selected != null) ColorMenu(captionHit).IsOpen = true;
+      e.Handled = true;
+    };
+    videoBox = new Canvas { Background = Brushes.Black, ClipToBounds = true, MinHeight = 180 };
+    videoBox.Children.Add(picture);
+    videoBox.Children.Add(captionImage);
+    videoBox.Children.Add(dragOutline);
+    videoBox.Children.Add(captionHit);
+    videoBox.SizeChanged += (_, _) => PlaceVideo();
+
+    // The playhead: only a move by the user seeks, not Refresh writing the slider.
+    position = new Slider { Minimum = 0, Maximum = 1, IsMoveToPointEnabled = true, Margin = new Thickness(0, 8, 0, 0) };
+    position.ValueChanged += (_, e) => { if (!settingSlider) editor.Seek(e.NewValue); };
+    playButton = IconButton("\uE768", "Play or pause (Space)", editor.TogglePlay);
+    captionPlayButton = IconButton("\uE768", "Play the selected caption (S)", editor.ToggleCaption);
+    ((TextBlock)captionPlayButton.Content).Foreground = UI.Blue;
+    replayButton = IconButton("\uE72C", "Play the caption again from its start (R)", editor.PlaySelected);
+    stopButton = IconButton("\uE71A", "Stop (H)", editor.Stop);
+    backButton = IconButton("\uE76B", "One frame back (Left, Alt+Left for ten)", () => editor.StepFrames(-1));
+    fwdButton = IconButton("\uE76C", "One frame on (Right, Alt+Right for ten)", () => editor.StepFrames(1));
+    timeInfo = Mono("", 13);
+    offsetInfo = Mono("", 12, UI.Secondary);
+    var playRow = UI.Row(6, playButton, captionPlayButton, replayButton, stopButton, backButton, fwdButton, timeInfo, null, offsetInfo);
+    playRow.Margin = new Thickness(0, 4, 0, 0);
+    timeInfo.Margin = new Thickness(14, 0, 0, 0);
+
+    // The caption's times: Enter sets each through the model, Escape or leaving puts it back.
+    startBox = TimeBox();
+    endBox = TimeBox();
+    lengthBox = TimeBox();
+    Hook(startBox, editor.SetStart);
+    Hook(endBox, editor.SetEnd);
+    Hook(lengthBox, editor.SetDuration);
+    newCaptionLabel = UI.Text("", 13, FontWeights.SemiBold, UI.Blue, false);
+    // The label comes first: Refresh shows every child after it in advanced mode only.
+    timesRow = UI.Row(14, newCaptionLabel, Labeled("Start", startBox), Labeled("End", endBox), Labeled("Length", lengthBox));
+    timesRow.Margin = new Thickness(0, 10, 0, 0);
+
+    // The words. Enter, Shift+Enter, Ctrl+Delete and Escape are seen before the box's own handling
+    // (it would take Ctrl+Delete for deleting a word).
+    textBox = new TextBox
+    {
+      FontSize = 16,
+      TextWrapping = TextWrapping.Wrap,
+      MinHeight = 62,
+      MaxHeight = 120,
+      Padding = new Thickness(8, 6, 8, 6),
+      VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+      // A menu of its own, or the box shows its default one and SpellingMenu never runs.
+      ContextMenu = new ContextMenu()
+    };
+    Spelling.Enable(textBox);
+    textBox.PreviewKeyDown += TextKeys;
+    textBox.ContextMenuOpening += SpellingMenu;
+    // Only typing is shown as typing - not LoadDraft putting a caption's own words in.
+    textBox.TextChanged += (_, _) => { if (!loadingDraft) ShowTyping(); };
+    addingHint = UI.Text("Type the new caption, then press Enter", 15, color: UI.Tertiary);
+    addingHint.IsHitTestVisible = false;
+    addingHint.Margin = new Thickness(11, 7, 0, 0);
+    addingHint.Visibility = Visibility.Collapsed;
+    var words = new Grid { Margin = new Thickness(0, 8, 0, 0) };
+    words.Children.Add(textBox);
+    words.Children.Add(addingHint);
+    chars = UI.Text("", 12, color: UI.Tertiary, wrap: false);
+    typoButton = new Button { Padding = new Thickness(10, 5, 10, 5), ToolTip = "Go to the next caption with a misspelled word" };
+    typoButton.Click += (_, _) => editor.NextTypo();
+    colorDot = new Border { Width = 12, Height = 12, CornerRadius = new CornerRadius(6), BorderBrush = UI.Tertiary, BorderThickness = new Thickness(1) };
+    colorButton = new Button { Content = UI.Row(6, colorDot, UI.Text("Color", 13)), Padding = new Thickness(10, 5, 10, 5), ToolTip = "The caption's color" };
+    colorButton.Click += (_, _) => ColorMenu(colorButton).IsOpen = true;
+    var wordsFoot = UI.Row(10, chars, null, typoButton, colorButton);
+    wordsFoot.Margin = new Thickness(0, 6, 0, 0);
+    hint = UI.Text("Enter: on to the next caption · Shift+Enter: a new line · Esc: put the words back · Ctrl+Delete: delete the caption",
+      12, color: UI.Tertiary);
+    hint.Margin = new Thickness(0, 4, 0, 0);
+
+    // The list of captions, with find and replace over it.
+    findBox = new TextBox { Padding = new Thickness(6, 4, 6, 4), FontSize = 13 };
+    replaceBox = new TextBox { Padding = new Thickness(6, 4, 6, 4), FontSize = 13 };
+    findCount = UI.Text("", 12, color: UI.Secondary, wrap: false);
+    findCount.VerticalAlignment = VerticalAlignment.Center;
+    findBox.TextChanged += (_, _) => RefreshFind();
+    // A box filling what the buttons at its right leave.
+    DockPanel FindRow(UIElement box, params FrameworkElement[] right)
+    {
+      var row = new DockPanel();
+      foreach (var item in right)
+      {
+        item.Margin = new Thickness(6, 0, 0, 0);
+        DockPanel.SetDock(item, Dock.Right);
+        row.Children.Add(item);
+      }
+      row.Children.Add(box);
+      return row;
+    }
+    findBar = new Border
+    {
+      Child = UI.Stack(6,
+        FindRow(Placeholder(findBox, "Find"), IconButton("\uE711", "Close (Esc)", ToggleFind),
+                SmallButton("Find next", "", "Select the next caption with these words (F3)", () => editor.FindNext(findBox.Text))),
+        FindRow(Placeholder(replaceBox, "Replace with"), findCount,
+                SmallButton("Replace all", "", "Replace them in every caption; Ctrl+Z undoes it", ReplaceAll))),
+      Padding = new Thickness(8),
+      Margin = new Thickness(0, 8, 0, 0),
+      CornerRadius = new CornerRadius(8),
+      Background = UI.PanelBackground,
+      Visibility = Visibility.Collapsed
+    };
+    gridHeader = new DockPanel { Margin = new Thickness(10, 8, 8, 4) };
+    list = new ListBox
+    {
+      Background = Brushes.Transparent,
+      BorderThickness = new Thickness(0),
+      HorizontalContentAlignment = HorizontalAlignment.Stretch
+    };
+    ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
+    // A click puts away what was typed for the caption it was typed for, then selects; the row is
+    // read first, since putting the words away rebuilds the list. Refresh's own changes to the
+    // selection are left alone.
+    list.SelectionChanged += (_, _) =>
+    {
+      if (settingSelection || list.SelectedIndex < 0) return;
+      int picked = list.SelectedIndex;
+      CommitDraft();
+      editor.Select(picked);
+    };
+    // In the find bar, Enter finds or replaces, and Escape closes it and goes back to the list.
+    findBox.KeyDown += (_, e) =>
+    {
+      if (e.Key == Key.Enter) { editor.FindNext(findBox.Text); e.Handled = true; }
+      else if (e.Key == Key.Escape) { ToggleFind(); list.Focus(); e.Handled = true; }
+    };
+    replaceBox.KeyDown += (_, e) =>
+    {
+      if (e.Key == Key.Enter) { ReplaceAll(); e.Handled = true; }
+      else if (e.Key == Key.Escape) { ToggleFind(); list.Focus(); e.Handled = true; }
+    };
+    var listTop = UI.Row(8, UI.Text("Captions", 13, FontWeights.SemiBold, UI.Secondary), null,
+      IconButton("\uE721", "Find and replace (Ctrl+F)", ToggleFind));
+    var listColumn = Rows((listTop, false), (findBar, false), (gridHeader, false), (list, true));
+    var listPanel = UI.Panel(listColumn, 10);
+    listPanel.Margin = new Thickness(16, 0, 0, 0);
+
+    // The timeline, and the bar that scrolls it; Refresh's own writes to the bar don't scroll.
+    timeline = new EditorTimeline(editor);
+    spanText = UI.Text("", 12, color: UI.Secondary, wrap: false);
+    spanText.VerticalAlignment = VerticalAlignment.Center;
+    spanText.Margin = new Thickness(8, 0, 0, 0);
+    viewBar = new Slider { Minimum = 0, Maximum = 1, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+    viewBar.ValueChanged += (_, e) =>
+    {
+      if (settingView) return;
+      editor.ViewStart = e.NewValue;
+      editor.ScrollTimeline(0);
+    };
+    var viewRow = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
+    foreach (var item in new FrameworkElement[]
+             {
+               IconButton("\uE71F", "Show more of the video (Ctrl+wheel)", () => timeline.Zoom(1.25)),
+               IconButton("\uE8A3", "Show less of it, wider (Ctrl+wheel)", () => timeline.Zoom(0.8)),
+               spanText
+             })
+    {
+      DockPanel.SetDock(item, Dock.Left);
+      viewRow.Children.Add(item);
+    }
+    viewRow.Children.Add(viewBar);
+    timelinePart = Rows((timeline, false), (viewRow, false));
+    splitPart = new ContentControl { Visibility = Visibility.Collapsed };
+    var lower = new Grid { Margin = new Thickness(0, 12, 0, 0) };
+    lower.Children.Add(timelinePart);
+    lower.Children.Add(splitPart);
+
+    // What can be done with the selected caption, the advanced mode's caption timing, and the
+    // message line.
+    actions = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
+    advancedRow = UI.Row(6,
+      SmallButton("Start here", "", "The caption starts at the playhead (Ctrl+3)", () => { CommitDraft(); editor.StartAtPlayhead(); }),
+      SmallButton("End here", "", "The caption ends at the playhead (Ctrl+4)", () => { CommitDraft(); editor.EndAtPlayhead(); }),
+      SmallButton("Lead in", "", "Start 0.2 s earlier (C)", () => { CommitDraft(); editor.LeadIn(); }),
+      SmallButton("Lead out", "", "End 0.2 s later (V)", () => { CommitDraft(); editor.LeadOut(); }),
+      SmallButton("To its start", "", "The playhead to the caption's start (Ctrl+1)", editor.JumpToStart),
+      SmallButton("To its end", "", "The playhead to the caption's last frame (Ctrl+2)", editor.JumpToEnd));
+    advancedRow.Margin = new Thickness(0, 2, 0, 0);
+    message = UI.Text("", 13, color: UI.Secondary);
+    message.Margin = new Thickness(0, 6, 0, 0);
+
+    // The video on the left with its playhead, times and words under it; the list on the right.
+    var videoColumn = Rows((videoBox, true), (position, false), (playRow, false), (timesRow, false), (words, false), (wordsFoot, false), (hint, false));
+    var middle = new Grid { Margin = new Thickness(0, 12, 0, 0) };
+    middle.ColumnDefinitions.Add(new ColumnDefinition());
+    middle.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(440) });
+    Grid.SetColumn(listPanel, 1);
+    middle.Children.Add(videoColumn);
+    middle.Children.Add(listPanel);
+    doc = Rows((toolbar, false), (exportPanel, false), (middle, true), (lower, false), (actions, false), (advancedRow, false), (message, false));
+
+    // The three layers share one cell; Refresh collapses the two that don't apply.
+    Children.Add(emptyStack);
+    Children.Add(loadingPanel);
+    Children.Add(doc);
+
+    // Ctrl+S saves as the Save menu's Save does - not while the video is saving, when Save is off.
+    PreviewKeyDown += (_, e) =>
+    {
+      if (e.Key != Key.S || Keyboard.Modifiers != ModifierKeys.Control || !editor.HasDocument || editor.ExportProgress.HasValue) return;
+      CommitDraft();
+      editor.Save(window);
+      e.Handled = true;
+    };
+    editor.Changed += Refresh;
+    // A frame can arrive after the Changed of its seek - the exact one after the quick one - and
+    // only the picture needs it; drawing into the same bitmap shows by itself.
+    editor.FrameChanged += () => { if (!ReferenceEquals(picture.Source, editor.Frame)) picture.Source = editor.Frame; };
+    editor.ThumbsChanged += timeline.InvalidateVisual;
+    Refresh();
+  }
+
+  /// A grid of rows, one per element in order: auto height, or a share of what's left when Fill.
+  static Grid Rows(params (UIElement Item, bool Fill)[] items)
+  {
+    var grid = new Grid();
+    foreach (var (item, fill) in items)
+    {
+      grid.RowDefinitions.Add(new RowDefinition { Height = fill ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
+      Grid.SetRow(item, grid.RowDefinitions.Count - 1);
+      grid.Children.Add(item);
+    }
+    return grid;
+  }
+
   static TextBlock Mono(string text, double size, Brush? color = null) => new()
   {
     Text = text,
@@ -486,7 +824,7 @@ sealed class EditorView : Grid
     dragOutline.Visibility = dragging ? Visibility.Visible : Visibility.Collapsed;
 
     // Kept for the drag handlers, which turn pixels into fractions of these heights.
-    videoFit = (top, totalH, videoH * scale);
+    videoFit = (top, h, videoH * scale);
   }
 
   // Dragging the caption on the video moves it - up or down only.
@@ -530,9 +868,9 @@ sealed class EditorView : Grid
     // Cleared before the placement so the outline and placeholder go away.
     dragFrom = null;
     captionHit.ReleaseMouseCapture();
-    // On the video, a long drag finally snaps to the top or bottom; for any other placement, the
-    // model is told the drag has ended.
-    if (EditorModel.Style.Placement == Placement.OnVideo)
+    // On the bar, a long drag finally snaps to the top or bottom; on the video, the model is told
+    // the drag has ended.
+    if (EditorModel.Style.Placement != Placement.OnVideo)
     {
       // A drag of more than 30 pixels moves the captions to the top or the bottom.
       if (Math.Abs(dyPx) > 30) editor.SetPosition(dyPx < 0 ? Position.Top : Position.Bottom);
