@@ -112,7 +112,8 @@ internal sealed class AppModel
         Updates.Changed += Post;
         retry.Tick += (_, _) => Connect();
         retry.Start();
-        StartUp();
+        // Posted, so its awaits come back to this thread once the window's dispatcher runs.
+        ui.BeginInvoke(StartUp);
     }
 
     /// <summary>The saved sign-in is checked with the server, then the tracker and the socket start.</summary>
@@ -441,12 +442,35 @@ internal sealed class AppModel
     public Captions EditorCaptions() => transcriber.EditorCaptions(Settings.Current.LagSeconds);
 
     // ---- The account ----------------------------------------------------------------------------
-    // Each returns the server's refusal to show, or null; the account's Changed does the rest.
+    // Each returns the server's refusal to show, or null, and then acts on the account as it is
+    // now: signed in starts the tracker and the socket, signed out ends a run.
 
-    public Task<string?> SignIn(string email, string password) => Account.SignIn(email, password);
-    public Task<string?> Verify(string code) => Account.Verify(code);
-    public Task<string?> AcceptTerms() => Account.AcceptTerms();
+    public async Task<string?> SignIn(string email, string password)
+    {
+        var error = await Account.SignIn(email, password);
+        Follow();
+        return error;
+    }
+
+    public async Task<string?> Verify(string code)
+    {
+        var error = await Account.Verify(code);
+        Follow();
+        return error;
+    }
+
+    public async Task<string?> AcceptTerms()
+    {
+        var error = await Account.AcceptTerms();
+        Follow();
+        return error;
+    }
+
     public Task<string?> ChangePassword(string current, string newPassword) => Account.ChangePassword(current, newPassword);
-    /// <summary>Signs out; a run on ends as the account changes.</summary>
-    public void SignOut() => _ = Account.SignOut();
+
+    public async void SignOut()
+    {
+        await Account.SignOut();
+        Follow();
+    }
 }

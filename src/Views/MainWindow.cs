@@ -34,6 +34,8 @@ internal sealed class MainWindow : Window
     private readonly TextBlock engineGlyph = UI.Glyph("", 14);
     private readonly TextBlock engineTitle = UI.Text("", 13, FontWeights.SemiBold, wrap: false);
     private readonly TextBlock engineSubtitle = UI.Text("", 12, color: UI.Secondary, wrap: false);
+    /// <summary>The status the dot was last drawn for; null until the first Refresh.</summary>
+    private EngineDisplay? shownEngine;
 
     public MainWindow(AppModel model, EditorModel editor)
     {
@@ -108,11 +110,16 @@ internal sealed class MainWindow : Window
         // The dot belongs to transcribing, so the editor goes without it.
         var d = model.Engine;
         engine.Visibility = model.Mode == AppMode.Edit ? Visibility.Collapsed : Visibility.Visible;
-        engineDot.Fill = new SolidColorBrush(d.Color());
-        engineDot.Effect = d.Glows() ? new DropShadowEffect { Color = d.Color(), BlurRadius = 12, ShadowDepth = 0, Opacity = 0.9 } : null;
-        engineGlyph.Text = d.Glyph();
-        engineTitle.Text = d.Title();
-        engineSubtitle.Text = d.Subtitle();
+        // Runs refresh with every frame shown, so the dot is drawn again only when it changes.
+        if (d != shownEngine)
+        {
+            shownEngine = d;
+            engineDot.Fill = new SolidColorBrush(d.Color());
+            engineDot.Effect = d.Glows() ? new DropShadowEffect { Color = d.Color(), BlurRadius = 12, ShadowDepth = 0, Opacity = 0.9 } : null;
+            engineGlyph.Text = d.Glyph();
+            engineTitle.Text = d.Title();
+            engineSubtitle.Text = d.Subtitle();
+        }
 
         if (model.Mode == AppMode.Transcribe) transcribe.Refresh();
     }
