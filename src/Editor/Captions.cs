@@ -1051,7 +1051,7 @@ public sealed class Captions
         // Cues are in video time, start at 0 or later and last at least 0.3 s; each is then cut to
         // end where the next starts, which can bring it under 0.3 s.
         var cues = oneLine ? OneLineCues(clearAfter) : Lines(clearAfter).Select(l =>
-            new Cue(Math.Max(0, l.Start), Math.Max(l.End, l.Start + 0.3), l.Text, l.Info)).ToList();
+            new Cue(Math.Max(0, l.Start), Math.Max(l.End, Math.Max(0, l.Start) + 0.3), l.Text, l.Info)).ToList();
         for (int i = 0; i + 1 < cues.Count; i++)
             if (cues[i].End > cues[i + 1].Start)
                 cues[i] = cues[i] with { End = cues[i + 1].Start };
@@ -1065,7 +1065,7 @@ public sealed class Captions
         {
             // Each piece takes the LineInfo of the line holding its first word.
             var seg = segs.LastOrDefault(s => s.Id <= p.first, new(-1, 0, 0, ""));
-            return new Cue(Math.Max(0, p.start - Offset), Math.Max(p.end - Offset, p.start - Offset + 0.3),
+            return new Cue(Math.Max(0, p.start - Offset), Math.Max(p.end - Offset, Math.Max(0, p.start - Offset) + 0.3),
                 string.Join(" ", Words.Skip(p.first).Take(p.end2 - p.first).Select(w => w.W)),
                 seg.Id >= 0 ? Words[seg.Id].A : null);
         })];
