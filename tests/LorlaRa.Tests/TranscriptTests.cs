@@ -42,9 +42,9 @@ public class TranscriptTests
     [Fact]
     public void CuesStopAtTheVideoEndAndReachBackToStayReadable()
     {
-        string longer = new string('x', 59) + ".";
-        var cues = Recorded((0, "A."), (10, "A. " + longer)).Cues(0, videoEnd: 11);
-        Assert.Equal([new Cue(0, 3, "A."), new Cue(8, 11, longer)], cues.Select(Rounded));
+        string first = new string('y', 44) + ".", longer = new string('x', 59) + ".";
+        var cues = Recorded((7, first), (10, first + " " + longer)).Cues(0, videoEnd: 11);
+        Assert.Equal([new Cue(6.25, 8.5, first), new Cue(8.5, 11, longer)], cues.Select(Rounded));
     }
 
     [Fact]
