@@ -8,10 +8,10 @@ namespace LorlaRa;
 
 internal sealed class AppModel
 {
-    public static string? Ffmpeg => null;
-    public static string VideoFilter => "Videos|*.mp4;*.mov;*.m4v;*.mkv;*.webm;*.avi;*.wmv;*.mpg;*.mpeg;*.3gp;*.mts;*.m2ts|All files|*.*";
+    public static string? Ffmpeg => LorlaRa.Engine.VideoReader.Ffmpeg;
+    public static string VideoFilter => "Videos|*.mp4;*.mov;*.m4v;*.mkv;*.webm;*.avi;*.wmv|All files|*.*";
     public static Rect WholeFrame => new(0, 0, 1, 1);
-    public static Task<VideoItem> PrepareVideo(string path, Action<string> converting) => throw new NotImplementedException();
+    public static Task<VideoItem> PrepareVideo(string path, Action<string> converting) => LorlaRa.Engine.CompatibleVideo.Prepare(path, converting);
 
     public event Action? Changed;
     public AppMode Mode { get; private set; }
