@@ -62,11 +62,11 @@ public sealed class VideoReader : IDisposable
         var stream = Regex.Match(info, @"Stream #\d+:\d+.*?: Video: (\w+).*?, (\d+)x(\d+).*");
         if (!stream.Success)
         {
-            // ffmpeg's own reason is the last line it printed, such as "Invalid data found when
-            // processing input".
-            var reason = info.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .LastOrDefault(l => !l.StartsWith("At least one output file", StringComparison.Ordinal));
-            throw new VideoException($"{name} isn't a video that can be played{(reason is null ? "" : $" ({reason})")}.", null);
+            // A file ffmpeg can't open ends with its reason, such as "PATH: Invalid data found when
+            // processing input"; one it opens says "Input #0" and lists its streams.
+            if (info.Contains("Input #", StringComparison.Ordinal)) throw new VideoException($"{name} has no video.", null);
+            var reason = info.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).LastOrDefault() ?? "";
+            throw new VideoException($"{name} isn't a video that can be played ({reason.Replace(path + ": ", "")}).", null);
         }
         var rate = Regex.Match(stream.Value, @"([\d.]+)(k?) (fps|tbr)");
         double fps = rate.Success ? Number(rate.Groups[1].Value) * (rate.Groups[2].Value == "k" ? 1000 : 1) : 0;
@@ -75,8 +75,11 @@ public sealed class VideoReader : IDisposable
             ? Number(length.Groups[1].Value) * 3600 + Number(length.Groups[2].Value) * 60 + Number(length.Groups[3].Value)
             : 0;
         var from = Regex.Match(info, @"start: (-?[\d.]+)");
-        return new VideoReader(path, stream.Groups[1].Value, int.Parse(stream.Groups[2].Value), int.Parse(stream.Groups[3].Value),
-            fps, duration, from.Success ? Number(from.Groups[1].Value) : 0);
+        int width = int.Parse(stream.Groups[2].Value), height = int.Parse(stream.Groups[3].Value);
+        // A video stored turned (phones) decodes upright, so a quarter turn swaps its size.
+        var turn = Regex.Match(info, @"rotation of (-?[\d.]+) degrees");
+        if (turn.Success && Math.Abs(Number(turn.Groups[1].Value)) % 180 == 90) (width, height) = (height, width);
+        return new VideoReader(path, stream.Groups[1].Value, width, height, fps, duration, from.Success ? Number(from.Groups[1].Value) : 0);
     }
 
     /// <summary>The next Next() starts at the keyframe at or before <paramref name="time"/> (seconds).</summary>

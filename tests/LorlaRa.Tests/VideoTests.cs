@@ -15,17 +15,17 @@ public sealed class TestVideos : IDisposable
 
     public TestVideos()
     {
-        Red = Make("red.mp4", "color=c=red:s=160x120:r=10:d=3 -c:v libx264 -g 10 -pix_fmt yuv420p");
+        Red = Make("red.mp4", "-f lavfi -i color=c=red:s=160x120:r=10:d=3 -c:v libx264 -g 10 -pix_fmt yuv420p");
         NotVideo = Path.Combine(Folder, "notes.mp4");
         File.WriteAllText(NotVideo, "not a video");
     }
 
-    /// <summary>ffmpeg -f lavfi -i ARGS FOLDER/NAME.</summary>
+    /// <summary>ffmpeg ARGS FOLDER/NAME.</summary>
     public string Make(string name, string args)
     {
         string path = Path.Combine(Folder, name);
         var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
-        foreach (var a in $"-hide_banner -nostdin -y -f lavfi -i {args}".Split(' ')) psi.ArgumentList.Add(a);
+        foreach (var a in $"-hide_banner -nostdin -y {args}".Split(' ')) psi.ArgumentList.Add(a);
         psi.ArgumentList.Add(path);
         using var p = Process.Start(psi)!;
         string log = p.StandardError.ReadToEnd();
@@ -66,6 +66,14 @@ public class VideoTests(TestVideos v) : IClassFixture<TestVideos>
     }
 
     [Fact]
+    public void AVideoStoredTurnedReadsUpright()
+    {
+        using var r = VideoReader.Open(v.Make("turned.mp4", $"-i {v.Red} -c copy -metadata:s:v:0 rotate=90"));
+        var f = r.Next()!;
+        Assert.Equal((120, 160, 120, 160), (r.Width, r.Height, f.Width, f.Height));
+    }
+
+    [Fact]
     public void SeekStartsAtTheKeyframeAtOrBeforeTheTime()
     {
         using var r = VideoReader.Open(v.Red);
@@ -94,7 +102,9 @@ public class VideoTests(TestVideos v) : IClassFixture<TestVideos>
     {
         Assert.Throws<VideoException>(() => VideoReader.Open(Path.Combine(v.Folder, "gone.mp4")));
         var e = Assert.Throws<VideoException>(() => VideoReader.Open(v.NotVideo));
-        Assert.Contains("notes.mp4", e.Message);
+        Assert.Equal("notes.mp4 isn't a video that can be played (Invalid data found when processing input).", e.Message);
+        e = Assert.Throws<VideoException>(() => VideoReader.Open(v.Make("sound.m4a", "-f lavfi -i sine=d=1")));
+        Assert.Equal("sound.m4a has no video.", e.Message);
     }
 
     [Fact]
@@ -135,11 +145,12 @@ public class VideoTests(TestVideos v) : IClassFixture<TestVideos>
         int started = 0;
         player.Started += () => started++;
         var times = new List<double>();
-        var clock = Stopwatch.StartNew();
-        Assert.True(player.Play(v.Red, 1.0, 2.0, f => times.Add(f.Time), rate: 2));
-        // One second of video at twice the speed, and ffmpeg's start.
-        Assert.InRange(clock.Elapsed.TotalSeconds, 0.45, 1.5);
+        var clock = new List<double>();
+        var watch = Stopwatch.StartNew();
+        Assert.True(player.Play(v.Red, 1.0, 2.0, f => { times.Add(f.Time); clock.Add(watch.Elapsed.TotalSeconds); }, rate: 2));
         Assert.Equal(Times(Enumerable.Range(10, 11).Select(i => i / 10.0)), Times(times));
+        // One second of video at twice the speed, from the first frame shown to the last.
+        Assert.InRange(clock[^1] - clock[0], 0.49, 0.8);
         Assert.Equal(1, started);
     }
 
@@ -183,7 +194,7 @@ public class PrepareVideoTests : IDisposable
     [InlineData("clip.mp4", "mpeg4", "from MPEG4")]
     public async Task AnotherContainerOrCodecIsConvertedOnceIntoTheCache(string name, string codec, string why)
     {
-        var video = v.Make(name, $"testsrc2=s=64x48:r=10:d=1 -c:v {codec} -pix_fmt yuv420p");
+        var video = v.Make(name, $"-f lavfi -i testsrc2=s=64x48:r=10:d=1 -c:v {codec} -pix_fmt yuv420p");
         var reasons = new List<string>();
         var item = await CompatibleVideo.Prepare(video, reasons.Add);
         Assert.Equal([why], reasons);
