@@ -1,6 +1,6 @@
 /*
- * Decodes video through the ffmpeg program (Ffmpeg: ffmpeg.exe beside the app, else the first
- * ffmpeg on the PATH). Open reads the first video stream's codec, size, rate and length from what
+ * Decodes video through the ffmpeg program (AppModel.Ffmpeg: ffmpeg.exe beside the app, else the
+ * first ffmpeg on the PATH). Open reads the first video stream's codec, size, rate and length from what
  * `ffmpeg -i` prints. Next starts a decoder when it is first needed: ffmpeg writes raw BGRA frames
  * to its stdout while its showinfo filter writes a line per frame, with pts_time and size, to
  * stderr; the two are paired in order. Seek ends the decoder, so the next Next starts a new one
@@ -19,15 +19,11 @@ namespace LorlaRa.Engine;
 /// <summary>Reads the frames of a file's first video stream in order, from its start or a keyframe.</summary>
 public sealed class VideoReader : IDisposable
 {
-    private static readonly Lazy<string?> ffmpeg = new(FindFfmpeg);
     private readonly string path;
     /// <summary>The file's start time; frame times count from it.</summary>
     private readonly double start;
     private double seekTo;
     private Decoder? decoder;
-
-    /// <summary>ffmpeg.exe beside the app, else the first ffmpeg on the PATH, else null. Looked up once.</summary>
-    public static string? Ffmpeg => ffmpeg.Value;
 
     public int Width { get; }
     public int Height { get; }
@@ -161,7 +157,7 @@ public sealed class VideoReader : IDisposable
 
     private static Process Start(IEnumerable<string> args, bool output)
     {
-        var psi = new ProcessStartInfo(Ffmpeg ?? throw new VideoException("ffmpeg is missing from the app's folder. Reinstall the app.", null))
+        var psi = new ProcessStartInfo(AppModel.Ffmpeg ?? throw new VideoException("ffmpeg is missing from the app's folder. Reinstall the app.", null))
         {
             CreateNoWindow = true,
             UseShellExecute = false,
@@ -171,17 +167,6 @@ public sealed class VideoReader : IDisposable
         foreach (var a in args) psi.ArgumentList.Add(a);
         try { return Process.Start(psi) ?? throw new VideoException("ffmpeg didn't start.", null); }
         catch (Win32Exception ex) { throw new VideoException("ffmpeg didn't start: " + ex.Message, ex); }
-    }
-
-    private static string? FindFfmpeg()
-    {
-        var beside = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
-        if (File.Exists(beside)) return beside;
-        var name = OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg";
-        return (Environment.GetEnvironmentVariable("PATH") ?? "")
-            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Select(dir => Path.Combine(dir.Trim('"'), name))
-            .FirstOrDefault(File.Exists);
     }
 
     private static double Number(string s) => double.Parse(s, CultureInfo.InvariantCulture);

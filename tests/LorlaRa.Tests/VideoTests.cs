@@ -164,7 +164,7 @@ public class VideoTests(TestVideos v) : IClassFixture<TestVideos>
     }
 }
 
-/// <summary>AppModel.PrepareVideo forwards to CompatibleVideo.Prepare, which these call: AppModel can't load without WPF.</summary>
+/// <summary>AppModel.PrepareVideo: the H.264 MP4 as it is, other videos converted once, a non-video refused.</summary>
 [Collection("Data folder")]
 public class PrepareVideoTests : IDisposable
 {
@@ -184,7 +184,7 @@ public class PrepareVideoTests : IDisposable
     [Fact]
     public async Task AnH264Mp4PlaysAsItIs()
     {
-        var item = await CompatibleVideo.Prepare(v.Red, why => Assert.Fail("converted " + why));
+        var item = await AppModel.PrepareVideo(v.Red, why => Assert.Fail("converted " + why));
         Assert.Equal((v.Red, v.Red, 160, 120), (item.Path, item.PlayPath, item.Width, item.Height));
         Assert.Equal(3, item.Duration, 2);
     }
@@ -196,7 +196,7 @@ public class PrepareVideoTests : IDisposable
     {
         var video = v.Make(name, $"-f lavfi -i testsrc2=s=64x48:r=10:d=1 -c:v {codec} -pix_fmt yuv420p");
         var reasons = new List<string>();
-        var item = await CompatibleVideo.Prepare(video, reasons.Add);
+        var item = await AppModel.PrepareVideo(video, reasons.Add);
         Assert.Equal([why], reasons);
         Assert.Equal(video, item.Path);
         Assert.Equal(Path.Combine(v.Folder, "data", AppInfo.Name, "Compatible"), Path.GetDirectoryName(item.PlayPath));
@@ -204,7 +204,7 @@ public class PrepareVideoTests : IDisposable
             Assert.Equal(("h264", 64, 48), (r.Codec, r.Width, r.Height));
         Assert.Equal(1, item.Duration, 1);
 
-        var again = await CompatibleVideo.Prepare(video, reasons.Add);
+        var again = await AppModel.PrepareVideo(video, reasons.Add);
         Assert.Single(reasons);
         Assert.Equal(item.PlayPath, again.PlayPath);
     }
@@ -212,7 +212,7 @@ public class PrepareVideoTests : IDisposable
     [Fact]
     public async Task AFileThatIsNoVideoFailsWithAMessage()
     {
-        var e = await Assert.ThrowsAsync<VideoException>(() => CompatibleVideo.Prepare(v.NotVideo, _ => { }));
+        var e = await Assert.ThrowsAsync<VideoException>(() => AppModel.PrepareVideo(v.NotVideo, _ => { }));
         Assert.Contains("notes.mp4", e.Message);
     }
 }
