@@ -153,6 +153,13 @@ internal sealed partial class Transcriber(Account account) : IDisposable
         var crop = new byte[w * h * 4];
         for (int row = 0; row < h; row++)
             Buffer.BlockCopy(frame.Pixels, (y + row) * frame.Stride + x * 4, crop, row * w * 4, w * 4);
+        // Set first: the server's answer to this frame may come back before the write returns.
+        lock (gate)
+        {
+            newest = frame.Time;
+            framesSent++;
+        }
+        TranscribedEnd = frame.Time;
         try
         {
             var stdin = process.StandardInput.BaseStream;
@@ -164,14 +171,7 @@ internal sealed partial class Transcriber(Account account) : IDisposable
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException)
         {
             Stopped();
-            return;
         }
-        lock (gate)
-        {
-            newest = frame.Time;
-            framesSent++;
-        }
-        TranscribedEnd = frame.Time;
     }
 
     // Each tracker line: the signing spans, then on to the server while the run lasts.
