@@ -36,6 +36,8 @@ internal sealed partial class Transcriber(Account account) : IDisposable
     // until Finish has its final text, and `ended` is set once {"end":true} is queued.
     int run;
     bool running, ended, refused;
+    // The tracker's last line said signing: the next one extends the last span.
+    bool signingOpen;
     double newest;
     long framesSent, linesRead;
     // Text recorded before the socket dropped, kept in front of what a reopened socket sends.
@@ -117,8 +119,12 @@ internal sealed partial class Transcriber(Account account) : IDisposable
 
     static bool IsReady(string line)
     {
-        try { return JsonDocument.Parse(line).RootElement.TryGetProperty("ready", out var r) && r.ValueKind == JsonValueKind.True; }
-        catch (JsonException) { return false; }
+        try
+        {
+            using var json = JsonDocument.Parse(line);
+            return json.RootElement.TryGetProperty("ready", out var r) && r.ValueKind == JsonValueKind.True;
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException) { return false; }
     }
 
     /// <summary>A new run: the transcript, the signing spans and how far it got start over.</summary>
@@ -128,7 +134,7 @@ internal sealed partial class Transcriber(Account account) : IDisposable
         {
             run++;
             running = true;
-            ended = refused = false;
+            ended = refused = signingOpen = false;
             newest = 0;
             framesSent = linesRead = 0;
             carried = "";
@@ -185,9 +191,9 @@ internal sealed partial class Transcriber(Account account) : IDisposable
             if (line == null) break;
             try
             {
-                var root = JsonDocument.Parse(line).RootElement;
-                double time = root.GetProperty("time").GetDouble();
-                bool signing = root.GetProperty("signing").GetBoolean();
+                using var json = JsonDocument.Parse(line);
+                double time = json.RootElement.GetProperty("time").GetDouble();
+                bool signing = json.RootElement.GetProperty("signing").GetBoolean();
                 if (signing) Signing(time);
                 else lock (gate) signingOpen = false;
             }
@@ -200,8 +206,6 @@ internal sealed partial class Transcriber(Account account) : IDisposable
         }
         if (tracker == process) Stopped();
     }
-
-    bool signingOpen;
 
     void Signing(double time)
     {
@@ -320,7 +324,8 @@ internal sealed partial class Transcriber(Account account) : IDisposable
         bool isFinal = false;
         try
         {
-            var root = JsonDocument.Parse(json).RootElement;
+            using var doc = JsonDocument.Parse(json);
+            var root = doc.RootElement;
             if (root.TryGetProperty("error", out var e)) error = e.ToString();
             if (root.TryGetProperty("text", out var t)) text = t.GetString();
             isFinal = root.TryGetProperty("final", out var f) && f.ValueKind == JsonValueKind.True;
@@ -422,8 +427,8 @@ internal sealed partial class Transcriber(Account account) : IDisposable
     // The sentences of the latest text, each timed by the first snapshot that reaches past its start.
     (List<string>, List<double>) Sentences()
     {
-        var snapshots = Recorder.AllSnapshots.Select(s => (s.Time, Text: TranscriptRecorder.Normalize(s.Text))).ToList();
-        string latest = snapshots.Count > 0 ? snapshots[^1].Text : "";
+        var snapshots = Recorder.AllSnapshots;
+        string latest = TranscriptRecorder.Normalize(snapshots.Count > 0 ? snapshots[^1].Text : "");
         var sentences = TranscriptWriter.Sentences(latest);
         var times = new List<double>();
         int offset = 0;
