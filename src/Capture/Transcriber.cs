@@ -24,7 +24,7 @@ namespace LorlaRa.Capture;
 internal sealed partial class Transcriber(Account account) : IDisposable
 {
     /// <summary>How long Finish waits for the tracker's last lines and then the server's final text.</summary>
-    public static TimeSpan FinalWait { get; set; } = TimeSpan.FromSeconds(10);
+    static readonly TimeSpan FinalWait = TimeSpan.FromSeconds(10);
 
     readonly object gate = new();
     readonly CancellationTokenSource closing = new();
@@ -284,11 +284,12 @@ internal sealed partial class Transcriber(Account account) : IDisposable
             }
             catch (Exception ex) when (ex is WebSocketException or OperationCanceledException or System.Net.Http.HttpRequestException)
             {
+                var status = (int)ws.HttpStatusCode;
                 ws.Dispose();
                 if (of == null)
-                    throw new TranscriberException(ws.HttpStatusCode is 0
+                    throw new TranscriberException(status == 0
                         ? "Couldn't reach the server. Check the internet connection and try again."
-                        : $"The server refused the connection ({(int)ws.HttpStatusCode}). Sign in again and try again.");
+                        : $"The server refused the connection ({status}). Sign in again and try again.");
             }
             if (!Reconnecting) { Reconnecting = true; Changed?.Invoke(); }
             try { await Task.Delay(1000, closing.Token); }
@@ -441,8 +442,8 @@ internal sealed partial class Transcriber(Account account) : IDisposable
         return (sentences, times);
     }
 
-    /// <summary>Swear words keep their first letter, the rest starred ("f***"), unless shown.</summary>
-    public static string Mask(string text, bool showOffensive) =>
+    // Swear words keep their first letter, the rest starred ("f***"), unless shown.
+    static string Mask(string text, bool showOffensive) =>
         showOffensive ? text : Swear().Replace(text, m => m.Value[0] + new string('*', m.Length - 1));
 
     [GeneratedRegex(@"\b((mother)?fuck\w*|shit\w*|cunt\w*|bitch\w*|bastards?|bollocks|wank\w*|twats?|pricks?|dicks?|cocks?|piss\w*|assholes?|arse(holes?)?|ass|damn\w*|crap\w*)\b",
