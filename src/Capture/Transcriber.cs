@@ -40,8 +40,10 @@ internal sealed partial class Transcriber(Account account) : IDisposable
     bool signingOpen;
     double newest;
     long framesSent, linesRead;
-    // Text recorded before the socket dropped, kept in front of what a reopened socket sends.
+    // Text recorded before the socket dropped, kept in front of what a reopened socket sends
+    // unless its first text already starts with it (a server that resumed the run).
     string carried = "";
+    bool firstText;
     TaskCompletionSource final = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>Raised from any thread when anything below changes.</summary>
@@ -277,6 +279,7 @@ internal sealed partial class Transcriber(Account account) : IDisposable
                 {
                     socket = ws;
                     carried = Recorder.LatestText;
+                    firstText = true;
                 }
                 if (Reconnecting) { Reconnecting = false; Changed?.Invoke(); }
                 _ = Task.Run(() => Receive(ws));
@@ -338,8 +341,9 @@ internal sealed partial class Transcriber(Account account) : IDisposable
             if (socket != ws) return;
             if (error != null) refused = true;
             at = newest;
-            if (text != null && carried.Length > 0 && !text.StartsWith(carried, StringComparison.Ordinal))
-                text = (carried + " " + text).Trim();
+            if (text != null && firstText && text.StartsWith(carried, StringComparison.Ordinal)) carried = "";
+            if (text != null && carried.Length > 0) text = (carried + " " + text).Trim();
+            firstText &= text == null;
         }
         if (error != null)
         {
