@@ -15,7 +15,7 @@ public class TranscriptionTests(TestVideos videos) : IClassFixture<TestVideos>
     /// <summary>160×120 at 10 fps, 6 s: a white square moves in the left half from 0 to 2 s and
     /// from 4 s to the end, and stands still from 2 to 4 s.</summary>
     string SigningVideo() => videos.Make("signing.mp4",
-        "color=c=black:s=160x120:r=10:d=6[b];color=c=white:s=20x20:r=10[w];" +
+        "-f lavfi -i color=c=black:s=160x120:r=10:d=6[b];color=c=white:s=20x20:r=10[w];" +
         "[b][w]overlay=x='if(lt(t,2),5+25*t,if(lt(t,4),55,5+25*(t-4)))':y=50:shortest=1 -c:v libx264 -g 10 -pix_fmt yuv420p");
 
     async Task<Transcriber> Connected(double? minutesLimit = null)
