@@ -5,7 +5,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using LorlaRa.Capture;
 
 namespace LorlaRa.Views;
@@ -16,18 +15,7 @@ internal static class AccountViews
     /// server takes the change and shows the server's refusal otherwise.</summary>
     public static void ChangePassword(AppModel model, Window owner)
     {
-        var dialog = new Window
-        {
-            Title = "Change password",
-            Width = 420,
-            SizeToContent = SizeToContent.Height,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Owner = owner,
-            Background = new SolidColorBrush(Color.FromRgb(36, 36, 40)),
-            ShowInTaskbar = false,
-            Icon = UI.AppIcon,
-        };
+        var dialog = Dialogs.Modal("Change password", 420, owner);
         var current = UI.PasswordBox();
         var fresh = UI.PasswordBox();
         var refusal = UI.Text("", 13, color: UI.Red);

@@ -83,4 +83,25 @@ internal static class Dialogs
         dialog.ShowDialog();
         return result;
     }
+
+    /// <summary>
+    /// A themed modal window, sized to its content, for a dialog that builds its own content;
+    /// owned by and centred on owner while owner is visible, else centred on the screen.
+    /// </summary>
+    public static Window Modal(string title, double width, Window owner)
+    {
+        var dialog = new Window
+        {
+            Title = title,
+            Width = width,
+            SizeToContent = SizeToContent.Height,
+            ResizeMode = ResizeMode.NoResize,
+            WindowStartupLocation = owner.IsVisible ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
+            Background = new SolidColorBrush(Color.FromRgb(36, 36, 40)),
+            ShowInTaskbar = false,
+            Icon = UI.AppIcon,
+        };
+        if (owner.IsVisible) dialog.Owner = owner;
+        return dialog;
+    }
 }

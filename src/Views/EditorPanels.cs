@@ -8,7 +8,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using LorlaRa.Editor;
 
 namespace LorlaRa.Views;
@@ -126,18 +125,7 @@ internal static class EditorPanels
     /// </summary>
     public static bool SaveVideoLook(EditorModel editor, Window owner)
     {
-        var dialog = new Window
-        {
-            Title = "Save video with captions",
-            Width = 470,
-            SizeToContent = SizeToContent.Height,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = owner.IsVisible ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-            Background = new SolidColorBrush(Color.FromRgb(36, 36, 40)),
-            ShowInTaskbar = false,
-            Icon = UI.AppIcon,
-        };
-        if (owner.IsVisible) dialog.Owner = owner;
+        var dialog = Dialogs.Modal("Save video with captions", 470, owner);
 
         // Set by the Save button and read once ShowDialog returns.
         bool confirmed = false;
