@@ -1,6 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using LorlaRa.Capture;
 using Xunit;
 
@@ -159,11 +157,7 @@ public class AccountTests
     [Fact]
     public async Task ACheckWithTheServerDownFails()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var updates = new Updates(new Uri($"http://127.0.0.1:{port}/"));
+        var updates = new Updates(new Uri($"http://127.0.0.1:{TestServer.FreePort()}/"));
 
         await updates.Check();
 

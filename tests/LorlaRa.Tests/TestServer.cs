@@ -37,13 +37,17 @@ public sealed class TestServer
     int accounts;
 
     [ModuleInitializer]
-    internal static void PickPort()
+    internal static void PickPort() =>
+        Environment.SetEnvironmentVariable("BRIRENIX_SERVER", $"http://127.0.0.1:{FreePort()}/");
+
+    /// <summary>A loopback port that nothing listens on.</summary>
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        Environment.SetEnvironmentVariable("BRIRENIX_SERVER", $"http://127.0.0.1:{port}/");
+        return port;
     }
 
     TestServer()
