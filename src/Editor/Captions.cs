@@ -75,15 +75,15 @@ public sealed class Captions
     public Position Spot(CaptionStyle style) => Spot(Position, Height, style);
 
     /// <summary>
-    /// An opaque placement cannot use Middle and moves it to Top. An opaque Custom height becomes
-    /// Bottom below 0.5 and Top from 0.5 (0.3 gives Bottom), while a non-opaque one stays Custom.
-    /// Custom with no height gives Top.
+    /// An opaque placement cannot use Middle and moves it to Top. An opaque Custom height, measured
+    /// from the top, becomes Top below 0.5 and Bottom from 0.5 (0.3 gives Top), while a non-opaque
+    /// one stays Custom. Custom with no height gives Top.
     /// </summary>
     public static Position Spot(Position p, double? height, CaptionStyle style) => p switch
     {
         Position.Middle => style.Placement == Placement.Bar ? Position.Top : Position.Middle,
         Position.Custom when height is double h => style.Placement == Placement.Bar
-            ? h < 0.5 ? Position.Bottom : Position.Top : Position.Custom,
+            ? h < 0.5 ? Position.Top : Position.Bottom : Position.Custom,
         Position.Custom => Position.Top,
         _ => p,
     };
@@ -1157,10 +1157,10 @@ public sealed class Captions
         // the margins are 36.
         int outline = boxed ? Math.Max(2, size / 6) : s.Background == Background.Outline ? Math.Max(2, size / 12) : 0;
         int shadow = s.Background == Background.Shadow ? Math.Max(1, size / 18) : 0;
-        // A Custom spot picks a third of the screen by height: under 0.33 gives bottom, under 0.67
-        // middle, and anything else top, including a null height.
+        // A Custom spot picks a third of the screen by height from the top: from 0.67 gives bottom,
+        // from 0.33 middle, and anything else top, including a null height.
         var gravity = spot == Position.Custom
-            ? height < 0.33 ? Position.Bottom : height < 0.67 ? Position.Middle : Position.Top
+            ? height >= 0.67 ? Position.Bottom : height >= 0.33 ? Position.Middle : Position.Top
             : spot;
         // ASS numpad alignment: 8 is top centre, 5 middle centre and 2 bottom centre.
         int align = gravity == Position.Top ? 8 : gravity == Position.Middle ? 5 : 2;

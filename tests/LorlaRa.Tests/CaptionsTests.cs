@@ -387,6 +387,15 @@ public class CaptionsTests
     }
 
     [Theory]
+    [InlineData(Position.Middle, null, Placement.Bar, Position.Top)]
+    [InlineData(Position.Custom, 0.1, Placement.Bar, Position.Top)]
+    [InlineData(Position.Custom, 0.9, Placement.Bar, Position.Bottom)]
+    [InlineData(Position.Custom, 0.1, Placement.OnVideo, Position.Custom)]
+    [InlineData(Position.Custom, null, Placement.Bar, Position.Top)]
+    public void SpotMeasuresTheHeightFromTheTop(Position position, double? height, Placement placement, Position spot) =>
+        Assert.Equal(spot, new Captions { Position = position, Height = height }.Spot(new CaptionStyle { Placement = placement }));
+
+    [Theory]
     [InlineData("#FF8000", 0, "&H000080FF&")]
     [InlineData("ff8000", 1, "&HFF0080FF&")]
     [InlineData("F", 0.5, "&H800000F0&")]
@@ -399,6 +408,8 @@ public class CaptionsTests
     [InlineData(Placement.OnVideo, Background.Outline, Position.Middle, null, "&H00000000,&H80000000,-1,0,0,0,100,100,0,0,1,3,0,5,")]
     [InlineData(Placement.OnVideo, Background.Shadow, Position.Custom, 0.5, "&H00000000,&H80000000,-1,0,0,0,100,100,0,0,1,0,2,5,")]
     [InlineData(Placement.OnVideo, Background.Plain, Position.Custom, null, "&H00000000,&H80000000,-1,0,0,0,100,100,0,0,1,0,0,8,")]
+    [InlineData(Placement.OnVideo, Background.Plain, Position.Custom, 0.1, "&H00000000,&H80000000,-1,0,0,0,100,100,0,0,1,0,0,8,")]
+    [InlineData(Placement.OnVideo, Background.Plain, Position.Custom, 0.9, "&H00000000,&H80000000,-1,0,0,0,100,100,0,0,1,0,0,2,")]
     public void AssHeaderStyleFollowsTheLook(Placement placement, Background background, Position spot, double? height, string tail)
     {
         var style = new CaptionStyle { Placement = placement, Background = background };
