@@ -131,7 +131,7 @@ internal sealed class AppModel
     /// <summary>Where a run ends, null for the end of the video.</summary>
     public double? TrimEnd { get; private set; }
     public RunState Run { get; private set; }
-    public bool IsPlaying => Run == RunState.Running;
+    public bool IsPlaying => Run is RunState.Running or RunState.Paused;
     /// <summary>True while a run waits for the server's last text.</summary>
     public bool Busy => Run == RunState.Finishing;
     /// <summary>One line under the video: the link's error when it has one, else the last thing that happened.</summary>
