@@ -32,6 +32,8 @@ internal sealed partial class Transcriber(Account account) : IDisposable
     Process? tracker;
     Task? sender;
     ClientWebSocket? socket;
+    // The token the socket was opened with: after a sign-out or another sign-in it is not reused.
+    string? socketToken;
     // A run is numbered so that what is left of an earlier one is dropped; it plays from Begin
     // until Finish has its final text, and `ended` is set once {"end":true} is queued.
     int run;
@@ -258,17 +260,22 @@ internal sealed partial class Transcriber(Account account) : IDisposable
 
     // The open socket for run `of`, opened if needed and tried every second while the run plays
     // on; null when the run is over or was refused. Connecting (`of` null) tries once and throws.
+    // A socket opened with another token than the account's is closed and a new one opened.
     async Task<ClientWebSocket?> Open(int? of)
     {
         while (true)
         {
+            ClientWebSocket? stale = null;
+            var token = account.Token;
             lock (gate)
             {
                 if (of != null && (of != run || !running || refused) || closing.IsCancellationRequested) return null;
-                if (socket is { State: WebSocketState.Open } open) return open;
+                if (socket is { State: WebSocketState.Open } open && socketToken == token) return open;
+                if (socket != null && socketToken != token) (stale, socket) = (socket, null);
             }
+            if (stale != null) await Close(stale);
             var ws = new ClientWebSocket();
-            ws.Options.SetRequestHeader("Authorization", "Bearer " + account.Token);
+            ws.Options.SetRequestHeader("Authorization", "Bearer " + token);
             ws.Options.CollectHttpResponseDetails = true;
             try
             {
@@ -277,7 +284,7 @@ internal sealed partial class Transcriber(Account account) : IDisposable
                 await ws.ConnectAsync(AppInfo.SocketUrl, timeout.Token);
                 lock (gate)
                 {
-                    socket = ws;
+                    (socket, socketToken) = (ws, token);
                     carried = Recorder.LatestText;
                     firstText = true;
                 }

@@ -87,6 +87,27 @@ public class TranscriptionTests(TestVideos videos) : IClassFixture<TestVideos>
     }
 
     [Fact]
+    public async Task AfterSigningInAsAnotherAccountTheRunGoesOverItsOwnSocket()
+    {
+        using var data = new DataFolder();
+        var account = new Account();
+        string first = server.NewAccount();
+        Assert.Null(await account.SignIn(first, TestServer.Password));
+        using var link = new Transcriber(account);
+        await link.Connect();
+        Assert.True(link.Ready, link.Error);
+        await account.SignOut();
+        Assert.Null(await account.SignIn(server.NewAccount(minutesLimit: 0.01, minutesUsed: 0.01), TestServer.Password));
+
+        link.Begin();
+        for (int i = 0; i < 20; i++) link.Send(Frame(i / 10.0, i % 2 * 20));
+        await link.Finish();
+        Assert.Equal("Your captioning minutes are used up.", link.Error);
+        Assert.Null(await account.SignIn(first, TestServer.Password));
+        Assert.Equal(0, account.MinutesUsed);
+    }
+
+    [Fact]
     public async Task ARunPastTheMinutesAndAMissingTrackerOrTokenGiveTheirMessages()
     {
         using var data = new DataFolder();
