@@ -28,7 +28,7 @@ internal sealed class Updates
     internal Updates(Uri server) => this.server = server;
 
     public Kind State { get; private set; }
-    /// <summary>The server's latest release, from the last check that worked.</summary>
+    /// <summary>The server's latest release when it is newer than this version, else null; from the last check that worked.</summary>
     public Release? Latest { get; private set; }
     /// <summary>Latest when it is newer than this version, else null.</summary>
     public Release? Notice => Latest is { } r && Version.TryParse(r.Version, out var v) && v > Version.Parse(AppInfo.Version) ? r : null;
@@ -49,6 +49,7 @@ internal sealed class Updates
             var url = new Uri(server, $"api/app/updates?app={Uri.EscapeDataString(AppInfo.ServerID)}&version={AppInfo.Version}");
             var a = await http.GetFromJsonAsync<Answer>(url) ?? throw new JsonException();
             Latest = new(a.Version ?? "", a.Notes ?? "", a.Changes ?? [], a.Url ?? "");
+            Latest = Notice;
             LastChecked = DateTime.Now;
             Set(Notice != null ? Kind.Available : Kind.UpToDate);
         }

@@ -148,7 +148,7 @@ public class AccountTests
             var updates = new Updates();
             await updates.Check();
             Assert.Equal(Updates.Kind.UpToDate, updates.State);
-            Assert.Equal(AppInfo.Version, updates.Latest?.Version);
+            Assert.Null(updates.Latest);
             Assert.Null(updates.Notice);
         }
         finally { File.WriteAllText(server.ReleaseFile, release); }
