@@ -95,6 +95,15 @@ internal static class EditorPanels
             lines.Children.Add(choice);
         }
 
+        // Where the captions sit, which also becomes the preferred spot; a dragged height checks none.
+        var place = new StackPanel { Orientation = Orientation.Horizontal };
+        foreach (var spot in new[] { Position.Top, Position.Middle, Position.Bottom })
+        {
+            var choice = new RadioButton { Content = spot.ToString(), IsChecked = editor.Captions.Position == spot, Margin = new Thickness(0, 0, 14, 0) };
+            choice.Checked += (_, _) => editor.SetPosition(spot);
+            place.Children.Add(choice);
+        }
+
         var clearText = UI.Text($"{style.ClearAfter:0.0} s", 13, color: UI.Secondary, wrap: false);
         var clear = new Slider { Minimum = 1, Maximum = 10, TickFrequency = 0.5, IsSnapToTickEnabled = true, Value = style.ClearAfter, Width = 170 };
         clear.ValueChanged += (_, e) => { clearText.Text = $"{e.NewValue:0.0} s"; Change(s => s.ClearAfter = e.NewValue); };
@@ -112,6 +121,7 @@ internal static class EditorPanels
             looks,
             Labeled("Font", font),
             Labeled("Size", size, sizeText),
+            Labeled("Place", place),
             Labeled("Lines", lines),
             roll,
             Labeled("Clear after", clear, clearText));

@@ -604,6 +604,8 @@ sealed class EditorView : Grid
   void Refresh()
   {
     bool has = editor.HasDocument;
+    // A document that has just arrived (its load ends after Open returns) takes the keyboard too.
+    if (has && doc.Visibility != Visibility.Visible) FocusGrid();
     doc.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
     loadingPanel.Visibility = !has && editor.Loading != null ? Visibility.Visible : Visibility.Collapsed;
     loadingText.Text = editor.Loading ?? "";

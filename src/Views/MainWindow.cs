@@ -103,7 +103,12 @@ internal sealed class MainWindow : Window
     private void Refresh()
     {
         UIElement shown = model.Mode switch { AppMode.Transcribe => transcribe, AppMode.Edit => edit, _ => home };
-        if (!ReferenceEquals(page.Content, shown)) page.Content = shown;
+        if (!ReferenceEquals(page.Content, shown))
+        {
+            page.Content = shown;
+            // The editor takes the keyboard as it is shown, so its shortcuts (Ctrl+S) work at once.
+            if (shown == edit) edit.FocusGrid();
+        }
         Tab(transcribeTab, model.Mode == AppMode.Transcribe);
         Tab(editTab, model.Mode == AppMode.Edit);
 
@@ -137,6 +142,7 @@ internal sealed class MainWindow : Window
         {
             model.SetMode(AppMode.Edit);
             editor.Open(files, this);
+            edit.FocusGrid();
             return;
         }
         model.SetMode(AppMode.Transcribe);
@@ -149,6 +155,7 @@ internal sealed class MainWindow : Window
         model.SetMode(AppMode.Edit);
         if (files == null) editor.OpenCaptions(this);
         else editor.Open(files, this);
+        edit.FocusGrid();
     }
 
     /// <summary>The window's shortcuts, then the shown screen's; true when the key was used.</summary>
@@ -179,7 +186,8 @@ internal sealed class MainWindow : Window
     /// <summary>Asks before unsaved captions are lost, then ends the editor's playback, a run and the tracker.</summary>
     protected override void OnClosing(CancelEventArgs e)
     {
-        if (!editor.ConfirmDiscard())
+        if (editor.Dirty && editor.Lines.Count > 0 && !Dialogs.Ask("Close without saving the captions?",
+                "The captions in the editor have changes that aren't saved.", "Close"))
         {
             e.Cancel = true;
             return;
