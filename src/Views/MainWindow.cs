@@ -142,7 +142,7 @@ internal sealed class MainWindow : Window
         {
             model.SetMode(AppMode.Edit);
             editor.Open(files, this);
-            edit.FocusGrid();
+            this.edit.FocusGrid();
             return;
         }
         model.SetMode(AppMode.Transcribe);
