@@ -30,8 +30,8 @@ internal sealed class Updates
     public Kind State { get; private set; }
     /// <summary>The server's latest release when it is newer than this version, else null; from the last check that worked.</summary>
     public Release? Latest { get; private set; }
-    /// <summary>Latest when it is newer than this version, else null.</summary>
-    public Release? Notice => Latest is { } r && Version.TryParse(r.Version, out var v) && v > Version.Parse(AppInfo.Version) ? r : null;
+    /// <summary>The release to tell of: Latest, which is only ever newer than this version.</summary>
+    public Release? Notice => Latest;
     public string? DownloadedFile { get; private set; }
     /// <summary>When a check last worked.</summary>
     public DateTime? LastChecked { get; private set; }
@@ -48,10 +48,10 @@ internal sealed class Updates
         {
             var url = new Uri(server, $"api/app/updates?app={Uri.EscapeDataString(AppInfo.ServerID)}&version={AppInfo.Version}");
             var a = await http.GetFromJsonAsync<Answer>(url) ?? throw new JsonException();
-            Latest = new(a.Version ?? "", a.Notes ?? "", a.Changes ?? [], a.Url ?? "");
-            Latest = Notice;
+            var release = new Release(a.Version ?? "", a.Notes ?? "", a.Changes ?? [], a.Url ?? "");
+            Latest = Version.TryParse(release.Version, out var v) && v > Version.Parse(AppInfo.Version) ? release : null;
             LastChecked = DateTime.Now;
-            Set(Notice != null ? Kind.Available : Kind.UpToDate);
+            Set(Latest != null ? Kind.Available : Kind.UpToDate);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException)
         {
