@@ -18,10 +18,11 @@ public class TranscriptionTests(TestVideos videos) : IClassFixture<TestVideos>
         "-f lavfi -i color=c=black:s=160x120:r=10:d=6[b];color=c=white:s=20x20:r=10[w];" +
         "[b][w]overlay=x='if(lt(t,2),5+25*t,if(lt(t,4),55,5+25*(t-4)))':y=50:shortest=1 -c:v libx264 -g 10 -pix_fmt yuv420p");
 
-    async Task<Transcriber> Connected(double? minutesLimit = null)
+    Task<Transcriber> Connected(double? minutesLimit = null) => Connected(new Account(), server.NewAccount(minutesLimit: minutesLimit));
+
+    async Task<Transcriber> Connected(Account account, string email)
     {
-        var account = new Account();
-        Assert.Null(await account.SignIn(server.NewAccount(minutesLimit: minutesLimit), TestServer.Password));
+        Assert.Null(await account.SignIn(email, TestServer.Password));
         var link = new Transcriber(account);
         await link.Connect();
         Assert.True(link.Ready, link.Error);
@@ -92,10 +93,7 @@ public class TranscriptionTests(TestVideos videos) : IClassFixture<TestVideos>
         using var data = new DataFolder();
         var account = new Account();
         string first = server.NewAccount();
-        Assert.Null(await account.SignIn(first, TestServer.Password));
-        using var link = new Transcriber(account);
-        await link.Connect();
-        Assert.True(link.Ready, link.Error);
+        using var link = await Connected(account, first);
         await account.SignOut();
         Assert.Null(await account.SignIn(server.NewAccount(minutesLimit: 0.01, minutesUsed: 0.01), TestServer.Password));
 
