@@ -657,9 +657,9 @@ public sealed class Captions
         // stays before them.
         int after = Words.FindIndex(w => w.T > t0);
         if (after < 0) after = Words.Count;
-        // A previous line still on screen is cut at the new start, but not before its last word
-        // starts.
-        if (after > 0 && Words[after - 1].E is double prev && prev > t0)
+        // A previous line still on screen, or one the moment falls inside, is cut at the new start,
+        // but not before its last word starts.
+        if (after > 0 && (Words[after - 1].E is not double prev || prev > t0))
             Words[after - 1].E = Math.Max(Words[after - 1].T, t0);
         // The new line lasts 0.45 s per word with a 2 s minimum, stops at the next word, and is
         // never under 0.3 s: three words at 20 with the next word at 30 end at 22.

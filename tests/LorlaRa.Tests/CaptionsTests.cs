@@ -60,6 +60,9 @@ public class CaptionsTests
         c.AddLine("new  words\nhere", 12, 2);
         c.AddLine(" ", 40, 2);
         Assert.Equal("10-12 a b | 12-14 new words\nhere | 30-31 c", Show(c));
+        // Between two words of a line, the words before the new line end there.
+        c.AddLine("mid", 10.5, 2);
+        Assert.Equal("10-10.5 a | 10.5-11 mid | 11-12 b | 12-14 new words\nhere | 30-31 c", Show(c));
     }
 
     [Fact]
