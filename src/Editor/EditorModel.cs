@@ -1102,6 +1102,8 @@ internal sealed class EditorModel
     {
         if (Selected is not { } line || PickedWords.Count < 2) return;
         var groups = WordGroups();
+        // The range check covers a pick left over from before the groups changed.
+        if (PickedWords.Max() >= groups.Count) return;
         // Every group between the first and last picked ones is included, picked or not.
         int lo = groups[PickedWords.Min()].Lo + line.Seg.Id, hi = groups[PickedWords.Max()].Hi + line.Seg.Id;
         PickedWords.Clear();
@@ -1112,8 +1114,10 @@ internal sealed class EditorModel
     {
         if (Selected is not { } line || PickedWords.Count != 1) return;
         // Group positions are relative to the caption, so the segment's Id is added to get word
-        // indexes.
-        var g = WordGroups()[PickedWords.First()];
+        // indexes. The range check covers a pick left over from before the groups changed.
+        var groups = WordGroups();
+        if (PickedWords.First() >= groups.Count) return;
+        var g = groups[PickedWords.First()];
         int offset = line.Seg.Id;
         PickedWords.Clear();
         Change("Show One by One", c => c.Separate(g.Lo + offset, g.Hi + offset, line.Seg, Clear));
@@ -1123,8 +1127,9 @@ internal sealed class EditorModel
     {
         if (Selected is not { } line || PickedWords.Count != 1) return;
         int p = PickedWords.First();
-        // Group 0 starts the caption's first screen anyway, so there's nothing to toggle.
-        if (p <= 0) return;                 // the first group already starts a screen
+        // Group 0 starts the caption's first screen anyway, so there's nothing to toggle; the range
+        // check covers a pick left over from before the groups changed.
+        if (p <= 0 || p >= WordGroups().Count) return;                 // the first group already starts a screen
         int i = WordGroups()[p].Lo + line.Seg.Id;
         // Turns the mark on unless it's already on; an unset mark counts as off.
         bool on = Captions.Words[i].B != true;
