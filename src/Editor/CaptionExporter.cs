@@ -258,6 +258,12 @@ static class CaptionExporter
             try { p.WaitForExit(5000); } catch (Exception) { }
             lock (log) throw new IOException(LastLine(log.ToString()) ?? "ffmpeg stopped.");
         }
+        catch
+        {
+            // The decoder or the renderer failed: ffmpeg is stopped, or it would wait on its input.
+            try { p.Kill(); p.WaitForExit(5000); } catch (Exception) { }
+            throw;
+        }
         p.WaitForExit();
         // A cancel that came after the last write still ends in an OperationCanceledException,
         // instead of a check of the killed process's exit code.
