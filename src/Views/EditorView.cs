@@ -803,9 +803,9 @@ sealed class EditorView : Grid
     double center = editor.Captions.Spot(style) switch
     {
       Position.Top    => top + glyphTop / 2,
-      Position.Middle => top + totalH / 2,
-      Position.Custom => top + Math.Clamp((editor.Captions.Height ?? 0.5) * videoH * scale, glyphTop / 2, Math.Max(glyphTop / 2, totalH - glyphTop / 2)),
-      _               => top + totalH - glyphTop / 2
+      Position.Middle => top + h / 2,
+      Position.Custom => top + Math.Clamp((editor.Captions.Height ?? 0.5) * videoH * scale, glyphTop / 2, Math.Max(glyphTop / 2, h - glyphTop / 2)),
+      _               => top + h - glyphTop / 2
     };
 
     captionImage.Width = w;
