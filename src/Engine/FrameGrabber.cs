@@ -48,9 +48,10 @@ public sealed class FrameGrabber : IDisposable
                     // Half a frame of tolerance: at 30 fps, a frame up to about 0.0167 s before
                     // the target counts as the target.
                     double margin = 0.5 / frameRate;
-                    // Example: position 10.0 and target 11.2 decodes forward; a target behind the
-                    // position or 3 s or more ahead seeks.
-                    bool sequential = !double.IsNaN(position) && time > position && time - position < 3;
+                    // Example: position 10.0 and target 11.2 decodes forward; a target within the
+                    // margin after the position, behind it, or 3 s or more ahead seeks, since the
+                    // frame at the position is then the one.
+                    bool sequential = !double.IsNaN(position) && time - margin > position && time - position < 3;
                     // After a seek the position is unknown until a frame decodes.
                     if (!sequential) { reader.Seek(time); position = double.NaN; }
                     VideoFrame? frame = null;
@@ -176,6 +177,6 @@ public sealed class FrameGrabber : IDisposable
     }
 
     // Dispose can flag disposal while a grab still holds the decoder, so that
-    // grab is the one that has to release it.
-    private void Done() { if (disposed) Reset(); busy.Release(); }
+    // grab, once it lets the slot go, is the one that has to release it.
+    private void Done() { busy.Release(); if (disposed) Dispose(); }
 }

@@ -127,6 +127,8 @@ public class VideoTests(TestVideos v) : IClassFixture<TestVideos>
         using var g = new FrameGrabber(v.Red);
         Assert.Equal(1.2, (await g.Frame(1.2, default))!.Time, 3);
         Assert.Equal(1.5, (await g.Frame(1.5, default))!.Time, 3);
+        // Within half a frame after the last one read, that frame is the one, as after a seek.
+        Assert.Equal(1.5, (await g.Frame(1.52, default))!.Time, 3);
         Assert.Equal(0.3, (await g.Frame(0.3, default))!.Time, 3);
         var near = (await g.Near(2.5, 80, 80, default))!;
         Assert.Equal((2.0, 80, 60), (near.Time, near.Width, near.Height));
