@@ -99,13 +99,13 @@ public static class TranscriptWriter
             // its own sentence.
             if (".?!".Contains(text[i]) && (i + 1 == text.Length || char.IsWhiteSpace(text[i + 1])))
             {
-                string s = cur.ToString().Trim(' ');
+                string s = cur.ToString().Trim();
                 if (s.Length > 0) out1.Add(s);
                 cur.Clear();
             }
         }
         {
-            string r = cur.ToString().Trim(' ');
+            string r = cur.ToString().Trim();
             if (r.Length > 0) out1.Add(r);
         }
         return out1;
