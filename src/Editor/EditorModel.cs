@@ -1129,8 +1129,9 @@ internal sealed class EditorModel
         int p = PickedWords.First();
         // Group 0 starts the caption's first screen anyway, so there's nothing to toggle; the range
         // check covers a pick left over from before the groups changed.
-        if (p <= 0 || p >= WordGroups().Count) return;                 // the first group already starts a screen
-        int i = WordGroups()[p].Lo + line.Seg.Id;
+        var groups = WordGroups();
+        if (p <= 0 || p >= groups.Count) return;                 // the first group already starts a screen
+        int i = groups[p].Lo + line.Seg.Id;
         // Turns the mark on unless it's already on; an unset mark counts as off.
         bool on = Captions.Words[i].B != true;
         PickedWords.Clear();
