@@ -66,10 +66,10 @@ internal static class AppInfo
         get
         {
             using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
-            string[] parts = [key?.GetValue("SystemManufacturer") as string, key?.GetValue("SystemProductName") as string];
+            string?[] parts = [key?.GetValue("SystemManufacturer") as string, key?.GetValue("SystemProductName") as string];
             // Blank or missing values are skipped and the rest trimmed, so a machine with neither
             // value returns an empty string rather than null.
-            return string.Join(" ", parts.Where(p => !string.IsNullOrWhiteSpace(p))!.Select(p => p!.Trim()));
+            return string.Join(" ", parts.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p!.Trim()));
         }
     }
 
