@@ -1,5 +1,5 @@
 /*
- * The account signed in to the server (DESIGN.md section 4): signs in, verifies the e-mail's code,
+ * The account signed in to the server: signs in, verifies the e-mail's code,
  * accepts the terms, changes the password, refreshes and signs out over HTTP with JSON bodies and
  * the Bearer token. The token and the account as last seen are kept in AppInfo.DataFolder, so a
  * new Account (the next start) is still signed in. Each call that can be refused returns null on

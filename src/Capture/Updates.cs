@@ -1,6 +1,6 @@
 /*
- * Update checks: Check asks the server for its latest release of this app (DESIGN.md section 4)
- * and says whether it is newer than this version; Download fetches that release's installer into
+ * Update checks: Check asks the server for its latest release of this app and says
+ * whether it is newer than this version; Download fetches that release's installer into
  * AppInfo.DataFolder, reporting progress. State names each outcome the Updates tab shows, failures
  * included (with Error), and Changed is raised, from whatever thread, at every change.
  */

@@ -3,9 +3,6 @@
  * false call clears it, and the result is the previous flags or zero on failure.
  */
 using System.Runtime.InteropServices;
-using System.Windows;
-
-using MediaBrush = System.Windows.Media.Brush;
 
 namespace LorlaRa.Editor;
 

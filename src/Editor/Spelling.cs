@@ -7,13 +7,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;
-using System.Windows;
 using System.Windows.Documents;
-using System.Windows.Media;
-using System.Windows.Threading;
-
-using MediaBrush = System.Windows.Media.Brush;
-using MediaColor = System.Windows.Media.Color;
 
 namespace LorlaRa.Editor;
 

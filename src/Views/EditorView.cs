@@ -963,7 +963,6 @@ sealed class EditorView : Grid
         "The caption plays at half speed. Press Space each time the next word is signed.",
         () =>
         {
-          // Existing comment covers this.
           CommitDraft();            // words typed and not put away would go - starting over discards them
           editor.StartTapAlong();
           list.Focus();             // space has to reach the list, not the words box

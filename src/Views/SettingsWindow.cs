@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using LorlaRa.Capture;
-using LorlaRa.Editor;
 
 namespace LorlaRa.Views;
 

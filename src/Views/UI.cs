@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using LorlaRa.Engine;
 
 namespace LorlaRa.Views;
 

@@ -1,6 +1,6 @@
 /*
- * A stand-in for the sign-in, update and recognition service that LorlaRa talks to (DESIGN.md
- * section 4), for the tests and for running the program where the real server can't be had. It
+ * A stand-in for the sign-in, update and recognition service that LorlaRa talks to, for
+ * the tests and for running the program where the real server can't be had. It
  * recognises no real signing: its transcript is made up from the tracker lines it is sent (a word
  * chosen by where the points fall, added every half second while "signing" holds, a full stop after
  * a second's pause). It counts the minutes of video each account sends and refuses a run once the

@@ -1,6 +1,6 @@
 /*
  * A stand-in for the sign tracker SignEngine.exe, which can't be had here. It speaks the tracker's
- * protocol (DESIGN.md section 4) but recognises nothing: it prints {"ready":true}, then reads
+ * protocol but recognises nothing: it prints {"ready":true}, then reads
  * frames on stdin, each a line "frame TIME WIDTH HEIGHT" followed by WIDTH x HEIGHT x 4 bytes of
  * BGRA, and answers each with one line {"time":TIME,"signing":…,"points":[[x,y],…]} computed from
  * the pixels: signing is motion against the last frame, the points are where the brightest pixels
