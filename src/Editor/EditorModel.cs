@@ -186,7 +186,7 @@ internal sealed class EditorModel
         get => captions;
         // Every replacement of the model rebuilds the display list with the current clear-after
         // time, so Lines never lags behind captions.
-        private set { captions = value; Lines = value.Lines(Clear); }
+        private set { captions = value; Lines = value.Lines(ClearAfter); }
     }
     /// <summary>Scroll the timeline a third of its width: back for a negative direction, on for a positive one.</summary>
     public void ScrollTimeline(int direction)
@@ -215,7 +215,7 @@ internal sealed class EditorModel
         var copy = fresh.Clone();
         // The count returned is the number of captions dropped for having no time on screen,
         // within the shorter of the transcribed end and the video's length.
-        int hidden = copy.PrepareForEditing(Clear, Math.Min(videoEnd, video.Duration));
+        int hidden = copy.PrepareForEditing(ClearAfter, Math.Min(videoEnd, video.Duration));
         Captions = copy;
         // Markers passed in are copied; with none passed, any saved for this video are loaded
         // instead.
@@ -370,19 +370,19 @@ internal sealed class EditorModel
             {
                 // The returned count is the number of lines with no time on screen that were
                 // dropped while reordering.
-                hiddenLines = ours.PutLinesInOrder(Clear);
+                hiddenLines = ours.PutLinesInOrder(ClearAfter);
                 if (hiddenLines > 0) notes.Add(RemovedNote(hiddenLines));
                 Captions = ours;
             }
             else
             {
-                // Imported cues that overlap are trimmed to end where the next starts; newLines
+                // Imported cues that overlap are trimmed to end where the next starts; overlapped
                 // counts how many.
-                var (timed, newLines) = Captions.Imported(source.Cues);
+                var (timed, overlapped) = Captions.Imported(source.Cues);
                 // With no caption file at all, the captions added from here on are timed by word.
                 if (captionFile is null) timed.WordTimed = true;
                 Captions = timed;
-                if (newLines > 0) notes.Add($"{newLines} caption{(newLines == 1 ? "" : "s")} overlapped the next one and now end{(newLines == 1 ? "s" : "")} where it starts.");
+                if (overlapped > 0) notes.Add($"{overlapped} caption{(overlapped == 1 ? "" : "s")} overlapped the next one and now end{(overlapped == 1 ? "s" : "")} where it starts.");
             }
             Signing = SigningStore.Load(video);
 
@@ -421,7 +421,7 @@ internal sealed class EditorModel
         // same folder.
         string stem = Path.Combine(Path.GetDirectoryName(video) ?? "", Path.GetFileNameWithoutExtension(video));
         // Returns the first that exists, or null when none do.
-        return new[] { ".srt", ".ass", ".ssa" }.Select(e => stem + e).FirstOrDefault(File.Exists);
+        return CaptionTypes.Select(e => stem + e).FirstOrDefault(File.Exists);
     }
 
     /// <summary>A video with the same name beside the captions, if there is one.</summary>
@@ -487,7 +487,7 @@ internal sealed class EditorModel
     /// waiting on next, and the copy of the words being timed, which only replaces the captions
     /// if it's kept. Null while not tapping.
     /// </summary>
-    public (int Line, int The, Captions Before)? TapAlong { get; private set; }
+    public (int Line, int Next, Captions Work)? TapAlong { get; private set; }
 
     public void TogglePlay()
     {
@@ -588,7 +588,7 @@ internal sealed class EditorModel
     {
         // While tapping along, stopping keeps the times tapped so far; FinishTapAlong clears
         // TapAlong before calling Stop again, so the second call goes on to cancel the player.
-        if (TapAlong is { } tap) { FinishTapAlong(keep: true); return; }
+        if (TapAlong is not null) { FinishTapAlong(keep: true); return; }
         player?.Cancel();
         player = null;
         // Changed is raised only when a flag actually changes, so repeated stops stay quiet.
@@ -617,8 +617,7 @@ internal sealed class EditorModel
         // A quick approximate frame is shown while the exact one is decoded; a newer seek
         // cancels both, so only the latest position ends up on screen.
         var cancel = frameCancel = new CancellationTokenSource();
-        double scrubbed = Playhead;
-        var f = await g.Frame(scrubbed, cancel.Token, approx => ui.BeginInvoke(() =>
+        var f = await g.Frame(Playhead, cancel.Token, approx => ui.BeginInvoke(() =>
         {
             if (!cancel.IsCancellationRequested) ShowPicture(approx);
         }));
@@ -672,11 +671,11 @@ internal sealed class EditorModel
     {
         var g = grabber; if (g is null) return;
         double now = Playhead;
-        double? more = direction < 0
+        double? keyframe = direction < 0
             ? await g.KeyframeBefore(Math.Max(0, now - 0.5 / FrameRate))
             : await g.KeyframeAfter(now + 0.5 / FrameRate, Duration);
         // Nothing happens when the grabber finds no keyframe in that direction.
-        if (more is { } at) Seek(at);
+        if (keyframe is { } at) Seek(at);
     }
 
     /// <summary>Move the playhead to the nearest caption start or end before (-1) or after (+1) it.</summary>
@@ -701,7 +700,7 @@ internal sealed class EditorModel
     }
 
     /// <summary>The caption style changed: keep it in the settings and rebuild the lines shown.</summary>
-    public void StyleChanged() { Settings.Current.Save(); Lines = Captions.Lines(Clear); Notify(); }
+    public void StyleChanged() { Settings.Current.Save(); Lines = Captions.Lines(ClearAfter); Notify(); }
 
     // ---- Selection ----------------------------------------------------------------------------
 
@@ -833,7 +832,7 @@ internal sealed class EditorModel
     }
 
     /// <summary>Change the selected line, as an edit made to a copy of the captions.</summary>
-    private void OnSelected(string name, Action<Captions, Segment> body)
+    private void ChangeSelected(string name, Action<Captions, Segment> body)
     {
         if (Selected is not { } line) return;
         // The segment is taken from the displayed line and handed to the edit on the copy, where
@@ -866,7 +865,7 @@ internal sealed class EditorModel
         if (Captions.Tokens(text).Count == 0) { Notify(); return; }
         // The new caption starts at the remembered time, not at wherever the playhead has moved
         // since.
-        Change("Add Caption", c => c.AddLine(text.Trim(), at, Clear));
+        Change("Add Caption", c => c.AddLine(text.Trim(), at, ClearAfter));
         // Selects the caption just added by finding it again from its start.
         SelectLine(at);
         Notify();
@@ -879,12 +878,12 @@ internal sealed class EditorModel
     /// <summary>
     /// Starts below 0 are raised to 0; the model settles how the change touches neighbouring lines.
     /// </summary>
-    public void SetStart(double t) => OnSelected("Change Start", (c, s) => c.SetStart(s, Math.Max(0, t), Clear));
+    public void SetStart(double t) => ChangeSelected("Change Start", (c, s) => c.SetStart(s, Math.Max(0, t), ClearAfter));
     /// <summary>
     /// Ends are capped at the video's length, but never below MinLength, so a short or not yet
     /// known duration still lets a 0.3 s caption stand.
     /// </summary>
-    public void SetEnd(double t) { var d = Duration; OnSelected("Change End", (c, s) => c.SetEnd(s, Math.Min(t, Math.Max(d, MinLength)), Clear)); }
+    public void SetEnd(double t) => ChangeSelected("Change End", (c, s) => c.SetEnd(s, Math.Min(t, Math.Max(Duration, MinLength)), ClearAfter));
     /// <summary>
     /// Lead-in and lead-out each move the edge 0.2 s outward, going through the same clamps.
     /// </summary>
@@ -940,11 +939,11 @@ internal sealed class EditorModel
         if (scope == ShiftScope.Selected && Selected is { } line)
         {
             // One line moved as a block, keeping its length.
-            Change("Shift Times", c => c.SetBlock(line.Seg, line.Seg.Start + d, line.End + c.Offset + d, Clear));
+            Change("Shift Times", c => c.SetBlock(line.Seg, line.Seg.Start + d, line.End + c.Offset + d, ClearAfter));
             return;
         }
         // A null end index hands the upper bound to Shift itself.
-        Change("Shift Times", c => c.Shift(from, null, d, Clear));
+        Change("Shift Times", c => c.Shift(from, null, d, ClearAfter));
     }
 
     /// <summary>Separate the selected caption's words into two captions at the playhead.</summary>
@@ -956,7 +955,7 @@ internal sealed class EditorModel
         // midpoint is. For a caption from 10 to 12 s, a playhead at 10.1 splits at 11.
         double at = c.Start + 0.15 < Playhead && Playhead < c.End - 0.15 ? Playhead : (c.Start + c.End) / 2;
         // Segment and time are captured before the change and applied to the copy.
-        Change("Split Caption", x => x.SplitAt(c.Seg, at, Clear));
+        Change("Split Caption", x => x.SplitAt(c.Seg, at, ClearAfter));
     }
 
     // ---- Splitting ------------------------------------------------------------------------------
@@ -968,8 +967,8 @@ internal sealed class EditorModel
         var seg = Lines[n].Seg;
         // When OpenSplit found a word at the playhead, the split also uses that time; otherwise
         // the model chooses the time itself.
-        if (SplitTime is { } t) Change("Split Caption", c => c.Split(seg, k, t, Clear));
-        else Change("Split Caption", c => c.Split(seg, k, Clear));
+        if (SplitTime is { } t) Change("Split Caption", c => c.Split(seg, k, t, ClearAfter));
+        else Change("Split Caption", c => c.Split(seg, k, ClearAfter));
         Splitting = null;
         // The first half keeps index n and stays selected after the split.
         Selection = n;
@@ -996,7 +995,7 @@ internal sealed class EditorModel
         Notify();
     }
 
-    public void SetColor(string? hex) => OnSelected("Change Color", (c, s) => c.SetColor(s, hex));
+    public void SetColor(string? hex) => ChangeSelected("Change Color", (c, s) => c.SetColor(s, hex));
 
     /// <summary>
     /// Move a caption to where it is shown on screen. The times given are on-screen times, so
@@ -1011,7 +1010,7 @@ internal sealed class EditorModel
         double s = Math.Clamp(start, 0, Math.Max(0, Duration - MinLength));
         // With a 60 s video, start 59.9 and end 61, s becomes 59.7 and e 60.
         double e = Math.Min(Math.Max(end, s + MinLength), Math.Max(Duration, s + MinLength));
-        Change(name, c => c.SetBlock(seg, s + c.Offset, e + c.Offset, Clear));
+        Change(name, c => c.SetBlock(seg, s + c.Offset, e + c.Offset, ClearAfter));
         // The selection follows the moved line using the on-screen start, which is how Lines shows
         // it.
         SelectLine(s);
@@ -1086,7 +1085,7 @@ internal sealed class EditorModel
         if (n < 0 || n >= Lines.Count) return;
         var seg = Lines[n].Seg;
         // The time given is on screen; adding the offset turns it into the model's stored time.
-        Change("Move Word", c => c.SetWordTime(seg, k, t + c.Offset, Clear));
+        Change("Move Word", c => c.SetWordTime(seg, k, t + c.Offset, ClearAfter));
     }
 
     /// <summary>Pick a word group (click again to de-select).</summary>
@@ -1120,7 +1119,7 @@ internal sealed class EditorModel
         var g = groups[PickedWords.First()];
         int offset = line.Seg.Id;
         PickedWords.Clear();
-        Change("Show One by One", c => c.Separate(g.Lo + offset, g.Hi + offset, line.Seg, Clear));
+        Change("Show One by One", c => c.Separate(g.Lo + offset, g.Hi + offset, line.Seg, ClearAfter));
     }
 
     public void TogglePickedNewScreen()
@@ -1157,7 +1156,7 @@ internal sealed class EditorModel
     {
         if (Selected is not { } line) return;
         // true spreads the words out one by one; false shows all the words at once.
-        Change(evenly ? "Words One by One" : "All Words at Once", c => c.SpreadWords(line.Seg, evenly, Clear));
+        Change(evenly ? "Words One by One" : "All Words at Once", c => c.SpreadWords(line.Seg, evenly, ClearAfter));
     }
 
     // --- Tapping along while the video plays ------------------------------------------------
@@ -1192,7 +1191,7 @@ internal sealed class EditorModel
         var groups = work.Groups(seg.Lo, seg.Hi);
         // Each tap sets the first word of the next group to the playhead, converted to stored time
         // by adding the copy's offset.
-        if (i < groups.Count) { work.SetWordTime(seg, groups[i].From - seg.Id, Playhead + work.Offset, Clear); i++; }
+        if (i < groups.Count) { work.SetWordTime(seg, groups[i].From - seg.Id, Playhead + work.Offset, ClearAfter); i++; }
         TapAlong = (line, i, work);
         // After the last group is timed, the result is kept at once, without waiting for playback
         // to end.
@@ -1208,9 +1207,8 @@ internal sealed class EditorModel
         Stop();
         // Cancel costs nothing, so it's back to where tapping started. Kept, it's one undoable
         // change, and only if any word was timed.
-        if (keep && t is (_, var i, var before) && i > 0)
+        if (keep && t is (_, var i, var work) && i > 0)
         {
-            var work = before;      // the copy being timed
             // The tapped words are cloned into the change, so the undo snapshot doesn't share word
             // objects with the working copy.
             Change("Time Words", c => { c.Words = work.Words.Select(w => w.Clone()).ToList(); c.FixedLines = work.FixedLines; });
@@ -1227,7 +1225,7 @@ internal sealed class EditorModel
         Stop();
         var seg = Lines[i].Seg;
         // Finds the word under the playhead, if the playhead is inside one.
-        int? k = this.Captions.SplitWord(seg, Playhead, Clear);
+        int? k = this.Captions.SplitWord(seg, Playhead, ClearAfter);
         SplitTime = k is not null ? Playhead : null;
         // With no word found, the panel starts at half the word count, and at least 1: five words
         // start it at 2.
@@ -1320,9 +1318,9 @@ internal sealed class EditorModel
         }
         string ext = CaptionFile.Extension(format);
         // The suggested name comes from the caption file, then the video, then "Captions".
-        string base0 = FilePath ?? SourcePath ?? "Captions";
+        string nameFrom = FilePath ?? SourcePath ?? "Captions";
         var dialog = new Microsoft.Win32.SaveFileDialog {
-            FileName = Path.GetFileNameWithoutExtension(base0) + "." + ext,
+            FileName = Path.GetFileNameWithoutExtension(nameFrom) + "." + ext,
             Filter = CaptionFile.Title(format) + "|*." + ext, DefaultExt = ext,
             InitialDirectory = FilePath is not null ? Path.GetDirectoryName(FilePath) : SourcePath is not null ? Path.GetDirectoryName(SourcePath) : null };
         if (dialog.ShowDialog(owner) != true) return;
@@ -1343,13 +1341,13 @@ internal sealed class EditorModel
     {
         var style = Style;      // one read for this save, so nothing changes partway through
         // Files are written from the lines as shown on screen, under the current clear-after time.
-        Captions captions = this.Captions.Shown(Clear);
+        Captions captions = this.Captions.Shown(ClearAfter);
         return format switch
         {
-            CaptionFile.Format.Srt => captions.SrtFile(Clear, oneLine: style.Lines == 1),
-            CaptionFile.Format.Ass => captions.Ass(Clear, style, VideoWidth, VideoHeight,
+            CaptionFile.Format.Srt => captions.SrtFile(ClearAfter, oneLine: style.Lines == 1),
+            CaptionFile.Format.Ass => captions.Ass(ClearAfter, style, VideoWidth, VideoHeight,
                 SourcePath is not null ? Path.GetFileName(SourcePath) : "Captions", assHeader),
-            _ => captions.Txt(Clear),
+            _ => captions.Txt(ClearAfter),
         };
     }
 
@@ -1405,7 +1403,7 @@ internal sealed class EditorModel
         ExportProgress = 0; ExportError = null; Notify();
         // A frozen copy, so changing captions or style while a long video saves can't make the
         // picture disagree with the timing.
-        Captions shown = this.Captions.Shown(Clear).Clone(); CaptionStyle style = Style.Clone();
+        Captions shown = this.Captions.Shown(ClearAfter).Clone(); CaptionStyle style = Style.Clone();
         EditorLog.Write($"Save video started: {Path.GetFileName(output)}, {style.Lines} lines, roll {style.Rolls}, {style.Placement}");
         // Kept in a field so CancelExport can reach this export.
         var cancel = exportCancel = new CancellationTokenSource();
@@ -1414,7 +1412,7 @@ internal sealed class EditorModel
         // -1 means no percentage has arrived yet, so the first report, 0%, counts as progress.
         int lastLogged = -1;
         // Checks every 10 s, so a stall is caught within ten seconds after ExportStall.
-        var watch = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+        var watch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
         watch.Tick += (_, _) =>
         {
             if ((DateTime.Now - lastMove).TotalSeconds >= ExportStall) cancel.Cancel();
@@ -1423,7 +1421,7 @@ internal sealed class EditorModel
         // Windows turns the screen off a few minutes into sitting still, and not moving the
         // mouse doesn't count as activity: for a half-hour save that means a dim, then a blank,
         // screen with nothing wrong (the work is in the process, not on screen).
-        uint keepAwake = Native.KeepAwake(true);
+        Native.KeepAwake(true);
         try
         {
             await CaptionExporter.Export(play, shown, style, output, p =>
@@ -1432,12 +1430,12 @@ internal sealed class EditorModel
                 {
                     // Reports within the same whole percent are dropped: 0.4567 and 0.459 both
                     // give 45, and only the first updates the screen.
-                    int step = (int)(p * 100);
-                    if (step == lastLogged) return;
-                    lastLogged = step; lastMove = DateTime.Now;   // an update is still proof of life
+                    int percent = (int)(p * 100);
+                    if (percent == lastLogged) return;
+                    lastLogged = percent; lastMove = DateTime.Now;   // an update is still proof of life
                     ExportProgress = p;
                     // The log gets one line per ten percent.
-                    if (step % 10 == 0) EditorLog.Write($"Save video: {step}%");
+                    if (percent % 10 == 0) EditorLog.Write($"Save video: {percent}%");
                     Notify();       // a (possibly much) long operation: show it advancing
                 });
             }, cancel.Token);
@@ -1571,7 +1569,7 @@ internal sealed class EditorModel
     /// </summary>
     public double ViewStart { get; set; }
     /// <summary>The caption style's clear-after time, from the program's settings.</summary>
-    public static double Clear => Settings.Current.Style.ClearAfter;
+    public static double ClearAfter => Settings.Current.Style.ClearAfter;
 
     /// <summary>
     /// Between 0 and 1 while a video export runs, and null otherwise.

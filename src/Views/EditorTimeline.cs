@@ -225,7 +225,7 @@ internal sealed class EditorTimeline : FrameworkElement
         // text can be laid out by width alone.
         dc.PushClip(new RectangleGeometry(new(r.X + 6, r.Y, Math.Max(0, r.Width - 12), r.Height)));
         var text = Label(editor.ShownText(c).Replace("\n", " "), 12, Sans, color);
-        text.MaxTextWidth = Math.Max(1, r.Width - SignH);
+        text.MaxTextWidth = Math.Max(1, r.Width - 16);
         // With the words row showing from y+30 only one text line fits; otherwise up to three.
         text.MaxLineCount = words ? 1 : 3;
         text.Trimming = TextTrimming.CharacterEllipsis;
@@ -244,14 +244,14 @@ internal sealed class EditorTimeline : FrameworkElement
     }
 
     // Each displayed cell carries its word time.
-    List<(int I, double X, double E, string Text, int N, bool Split, double T)> WordCells(Line c, Rect r)
+    List<(int I, double X, double E, string Text, int N, bool Tied, double T)> WordCells(Line c, Rect r)
     {
         // Builds one cell per word group of a line, holding its group index, start and end x,
         // joined text, word count, whether its time is tied and its effective time.
         List<(int, double, double, string, int, bool, double)> cells = [];
         // Grouped marks are edited against the spoken source; everything else works on the
         // displayed transcript.
-        var source = editor.TapAlong?.Before ?? editor.Captions;
+        var source = editor.TapAlong?.Work ?? editor.Captions;
         // Falls back to the line's own segment when the source has no segment with that Id.
         var seg = source.Segments.FirstOrDefault(s => s.Id == c.Seg.Id) ?? c.Seg;
         var groups = editor.WordGroups(source);
@@ -260,7 +260,7 @@ internal sealed class EditorTimeline : FrameworkElement
         // Source times are shifted by its Offset onto the timeline's clock; the cells are spread
         // across the block by the line's span from segment start to line end.
         var lineStart = seg.Start - off;
-        var lineEnd = source.LineEnd(seg, EditorModel.Clear) - off;
+        var lineEnd = source.LineEnd(seg, EditorModel.ClearAfter) - off;
         // Each group's boundary time is the time of its first word, indexed from the segment's Id.
         var times = groups.Select(g => source.Words[seg.Id + g.Lo].T - off).ToList();
         // While a boundary is held, earlier boundaries are capped at the held time and later ones
@@ -303,12 +303,12 @@ internal sealed class EditorTimeline : FrameworkElement
         // The words row is 30 px tall, starting 30 px below the block's top, below the single text
         // line.
         var y = r.Y + 30;
-        var picked = editor.TapAlong?.The;
+        var tapNext = editor.TapAlong?.Next;
         dc.PushClip(new RectangleGeometry(r, 7, 7));
         foreach (var (k, x, xe, text, n, tied, _) in WordCells(c, r))
         {
             // A cell is lit when it is in the picked set or is the tap-along's current word.
-            var lit = editor.PickedWords.Contains(k) || k == picked;
+            var lit = editor.PickedWords.Contains(k) || k == tapNext;
             var cell = new Rect(x + 1, y, Math.Max(2, xe - x - 2), 30);
             // Unlit fill opacity is 15% for tied cells, 45% for multi-word groups and 30%
             // otherwise; multi-word groups also get an outline.
@@ -374,7 +374,7 @@ internal sealed class EditorTimeline : FrameworkElement
                     if (split) { drag = Part.Word; wordK = gi; wordT = wordFrom = at;
                                 var o = editor.Captions.Offset;
                                 wordLo = c.Seg.Start - o;
-                                wordHi = editor.Captions.LineEnd(c.Seg, EditorModel.Clear) - o - .05; }
+                                wordHi = editor.Captions.LineEnd(c.Seg, EditorModel.ClearAfter) - o - .05; }
                     else { editor.TogglePick(gi); drag = Part.None; return; }
                 }
                 else drag = Part.Body;
@@ -439,7 +439,6 @@ internal sealed class EditorTimeline : FrameworkElement
         // Pointer travel in seconds from the press, so each move recomputes from the original
         // times rather than adding steps.
         var dt = (p.X - dragFromX) / Pps;
-        const double minLen = .3;                     // the shortest a timed caption gets
         switch (drag)
         {
             case Part.Word:
@@ -450,10 +449,10 @@ internal sealed class EditorTimeline : FrameworkElement
             case Part.Start:
                 // The start stays at or after 0 and at least 0.3 s before the end; e.g. start 10,
                 // end 12, dt -12 gives max(0, min(-2, 11.7)) = 0.
-                dragNow = (Math.Max(0, Math.Min(dragStart + dt, dragEnd - minLen)), dragEnd);
+                dragNow = (Math.Max(0, Math.Min(dragStart + dt, dragEnd - EditorModel.MinLength)), dragEnd);
                 editor.Scrub(dragNow.S); break;
             case Part.End:
-                dragNow = (dragStart, Math.Min(editor.Duration, Math.Max(dragEnd + dt, dragStart + minLen)));
+                dragNow = (dragStart, Math.Min(editor.Duration, Math.Max(dragEnd + dt, dragStart + EditorModel.MinLength)));
                 // The preview frame is 0.04 s before the new end, but never before the start.
                 editor.Scrub(Math.Max(dragNow.S, dragNow.E - .04)); break;
             case Part.Body:

@@ -89,8 +89,8 @@ sealed class EditorView : Grid
   readonly TextBlock hint;
   readonly Button typoButton, colorButton;
   readonly Border colorDot;
-  int? draftId;            // which caption the words were typed for
-  int? draftTarget;        // and which part of it - everything is forgotten when the captions change
+  int? draftIndex;         // which caption the words were typed for
+  int? draftSegId;         // and which part of it - everything is forgotten when the captions change
   /// <summary>
   /// The caption's text as it was loaded, with bare "\n" breaks. Draft is compared with it to tell
   /// whether anything has really been typed.
@@ -676,8 +676,8 @@ sealed class EditorView : Grid
     // The playhead's offset from the selected caption's start and end in signed milliseconds. With
     // the playhead at 12.30, start 12.00 and end 14.00, this reads "+300 ms  -1700 ms", and an
     // exact hit shows "0".
-    offsetInfo.Text = editor.Starting ? "Loading…" : advanced && editor.Selected is { } heldIn
-      ? $"{(editor.Playhead - heldIn.Start) * 1000:+0;-0;0} ms  {(editor.Playhead - heldIn.End) * 1000:+0;-0;0} ms"
+    offsetInfo.Text = editor.Starting ? "Loading…" : advanced && editor.Selected is { } selected
+      ? $"{(editor.Playhead - selected.Start) * 1000:+0;-0;0} ms  {(editor.Playhead - selected.End) * 1000:+0;-0;0} ms"
       : "";
     PlaceVideo();
 
@@ -695,7 +695,7 @@ sealed class EditorView : Grid
 
     // The time boxes are reloaded while the words box has focus. When it doesn't, they are
     // reloaded only if the draft still belongs to the selected caption.
-    if (!textBox.IsKeyboardFocused && editor.Selection == draftId) LoadTimes();
+    if (!textBox.IsKeyboardFocused && editor.Selection == draftIndex) LoadTimes();
     if (textBox.IsKeyboardFocused) LoadTimes();
     chars.Text = line != null ? $"{ReadableCount(line.Text)} chars" : "";
     addingHint.Visibility = adding && textBox.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -712,10 +712,10 @@ sealed class EditorView : Grid
     RefreshFind();
     // While a caption is being split, the split panel takes the timeline's place, and it is built
     // again on every Refresh.
-    bool saying = editor.Splitting is not null;
-    timelinePart.Visibility = saying ? Visibility.Collapsed : Visibility.Visible;
-    splitPart.Visibility = saying ? Visibility.Visible : Visibility.Collapsed;
-    if (saying) splitPart.Content = EditorPanels.SplitPanel(editor, () => list.Focus());
+    bool splitting = editor.Splitting is not null;
+    timelinePart.Visibility = splitting ? Visibility.Collapsed : Visibility.Visible;
+    splitPart.Visibility = splitting ? Visibility.Visible : Visibility.Collapsed;
+    if (splitting) splitPart.Content = EditorPanels.SplitPanel(editor, () => list.Focus());
     else splitPart.Content = null;
     // The timeline is asked to follow the playhead before it's redrawn.
     timeline.Follow();
@@ -730,7 +730,7 @@ sealed class EditorView : Grid
     settingView = false;
     viewBar.IsEnabled = editor.Duration > editor.Span;
     RefreshActions();
-    advancedRow.Visibility = advanced && !saying ? Visibility.Visible : Visibility.Collapsed;
+    advancedRow.Visibility = advanced && !splitting ? Visibility.Visible : Visibility.Collapsed;
     // An export error takes the message line over from the ordinary message and shows in orange.
     message.Text = editor.ExportError ?? editor.Message;
     message.Foreground = editor.ExportError != null ? UI.Orange : UI.Secondary;
@@ -772,9 +772,9 @@ sealed class EditorView : Grid
     Canvas.SetTop(picture, videoTop);
 
     // ...and the caption, drawn as the saved video would show it.
-    var shown = editor.Captions.Shown(EditorModel.Clear);
+    var shown = editor.Captions.Shown(EditorModel.ClearAfter);
     // The arguments say whether one line is shown at a time and whether the captions roll.
-    var (text, color) = shown.Display(editor.Playhead, EditorModel.Clear, style.Lines == 1, style.Rolls);
+    var (text, color) = shown.Display(editor.Playhead, EditorModel.ClearAfter, style.Lines == 1, style.Rolls);
     // What's being typed goes on the caption's own screen rather than the one after it....
     bool typing = false;
     // Typed words are shown only while the playhead is inside the selected caption, with its start
@@ -783,7 +783,7 @@ sealed class EditorView : Grid
     { (text, color) = (words, selected.Info?.Color); typing = true; }
     bool dragging = dragFrom != null;
     // A roll state is taken only when the look rolls and the caption shown isn't typed text.
-    var roll = style.Rolls && !typing ? shown.RollStateAt(editor.Playhead, EditorModel.Clear) : null;
+    var roll = style.Rolls && !typing ? shown.RollStateAt(editor.Playhead, EditorModel.ClearAfter) : null;
     // While dragging, an empty band still shows something to hold on to.
     string shownText = dragging && text.Length == 0 ? "Captions" : text;
     // Everything that changes the rendered image goes into the key, so an unchanged key skips
@@ -797,23 +797,23 @@ sealed class EditorView : Grid
     }
     // The band's height is the rendered bitmap's pixel height at screen scale, or 36 when there is
     // no bitmap.
-    double glyphTop = captionImage.Source is BitmapSource b ? b.PixelHeight * scale : 36;
+    double bandH = captionImage.Source is BitmapSource b ? b.PixelHeight * scale : 36;
 
     // The caption's band sits where the position setting puts it....
     double center = editor.Captions.Spot(style) switch
     {
-      Position.Top    => top + glyphTop / 2,
+      Position.Top    => top + bandH / 2,
       Position.Middle => top + h / 2,
-      Position.Custom => top + Math.Clamp((editor.Captions.Height ?? 0.5) * videoH * scale, glyphTop / 2, Math.Max(glyphTop / 2, h - glyphTop / 2)),
-      _               => top + h - glyphTop / 2
+      Position.Custom => top + Math.Clamp((editor.Captions.Height ?? 0.5) * videoH * scale, bandH / 2, Math.Max(bandH / 2, h - bandH / 2)),
+      _               => top + h - bandH / 2
     };
 
     captionImage.Width = w;
-    captionImage.Height = glyphTop;
+    captionImage.Height = bandH;
     Canvas.SetLeft(captionImage, left);
-    Canvas.SetTop(captionImage, center - glyphTop / 2);
+    Canvas.SetTop(captionImage, center - bandH / 2);
     // The band can be grabbed even when no caption is showing.
-    double hitH = Math.Max(glyphTop, 36);
+    double hitH = Math.Max(bandH, 36);
     captionHit.Width = w;
     captionHit.Height = hitH;
     Canvas.SetLeft(captionHit, left);
@@ -830,7 +830,7 @@ sealed class EditorView : Grid
   }
 
   // Dragging the caption on the video moves it - up or down only.
-  void CaptionDragStart(object sender, System.Windows.Input.MouseButtonEventArgs e)
+  void CaptionDragStart(object sender, MouseButtonEventArgs e)
   {
     // Playback stops, so the frame and caption stay put under the mouse.
     editor.Stop();
@@ -847,7 +847,7 @@ sealed class EditorView : Grid
     e.Handled = true;
   }
 
-  void CaptionDragMove(object sender, System.Windows.Input.MouseEventArgs e)
+  void CaptionDragMove(object sender, MouseEventArgs e)
   {
     // Moves only change anything when the captions are placed on the video.
     if (dragFrom is not { } start || EditorModel.Style.Placement != Placement.OnVideo) return;
@@ -863,7 +863,7 @@ sealed class EditorView : Grid
     editor.DragCaptions(at * videoFit.Height / Math.Max(1, videoFit.Screen));   // in screens
   }
 
-  void CaptionDragEnd(object sender, System.Windows.Input.MouseButtonEventArgs e)
+  void CaptionDragEnd(object sender, MouseButtonEventArgs e)
   {
     if (dragFrom is null) return;
     double dyPx = e.GetPosition(videoBox).Y - dragFromY;
@@ -887,18 +887,18 @@ sealed class EditorView : Grid
   void RefreshActions()
   {
     // What can be done with the selected caption and its words - rebuilt only when that changes.
-    bool times = editor.CanTimeWords;
+    bool canTime = editor.CanTimeWords;
     var picked = editor.PickedWords;
-    var pickable = times ? editor.WordGroups() : [];
+    var pickable = canTime ? editor.WordGroups() : [];
     // A group is a start offset and an end offset, with the end excluded. Exactly one picked group
     // spanning more than one word, such as (3,6), gets "Show one by one"; otherwise "Show
     // together" is shown.
-    bool settable = picked.Count == 1 && picked.First() < pickable.Count && pickable[picked.First()].Item2 - pickable[picked.First()].Item1 > 1;
-    string say = "";
+    bool canShowApart = picked.Count == 1 && picked.First() < pickable.Count && pickable[picked.First()].Hi - pickable[picked.First()].Lo > 1;
+    string tapWords = "";
     // The words of the group being tapped, counted from the caption's first word. For segment id
     // 40 and group (2,4), these are words 42 and 43, joined with spaces.
-    if (editor.TapAlong is { } tap && editor.Selected is { } named && tap.Item2 < pickable.Count)
-      say = string.Join(" ", editor.Captions.Words.Skip(named.Seg.Id + pickable[tap.Item2].Item1).Take(pickable[tap.Item2].Item2 - pickable[tap.Item2].Item1).Select(w => w.W));
+    if (editor.TapAlong is { } tap && editor.Selected is { } selected && tap.Next < pickable.Count)
+      tapWords = string.Join(" ", editor.Captions.Words.Skip(selected.Seg.Id + pickable[tap.Next].Lo).Take(pickable[tap.Next].Hi - pickable[tap.Next].Lo).Select(w => w.W));
 
     void Note(string text)
     {
@@ -909,7 +909,7 @@ sealed class EditorView : Grid
 
     // Anything that changes which buttons show, their labels or whether they are enabled goes into
     // the key.
-    string key = $"{times}|{string.Join(",", picked.Order())}|{editor.Selected?.Number}|{editor.Selected?.Seg.Count}|{editor.Lines.Count}|{editor.TapAlong?.Item2}|{say}|{editor.WordTimed}|{EditorModel.Style.Lines}|{editor.PickedStartsScreen}|{editor.TapAlong.HasValue}";
+    string key = $"{canTime}|{string.Join(",", picked.Order())}|{editor.Selected?.Number}|{editor.Selected?.Seg.Count}|{editor.Lines.Count}|{editor.TapAlong?.Next}|{tapWords}|{editor.WordTimed}|{EditorModel.Style.Lines}|{editor.PickedStartsScreen}|{editor.TapAlong.HasValue}";
     if (key == actionsKey) return;
     actionsKey = key;
     actions.Children.Clear();
@@ -919,15 +919,15 @@ sealed class EditorView : Grid
     {
       // Once the tap index reaches the number of groups, every word has been tapped and the button
       // reads "Done".
-      var finish = UI.Button(tapping.Item2 < pickable.Count ? $"Tap: {say}" : "Done", editor.TapNext, true, "\uE7C9", 0, "Press Space each time the next word is signed");
-      finish.MinWidth = 240;
-      Add(finish);
+      var tapButton = UI.Button(tapping.Next < pickable.Count ? $"Tap: {tapWords}" : "Done", editor.TapNext, true, "\uE7C9", 0, "Press Space each time the next word is signed");
+      tapButton.MinWidth = 240;
+      Add(tapButton);
       Note("Press Space at each word as it's signed");
       Add(SmallButton("Stop", "\uE71A", "", () => editor.FinishTapAlong(false)));
       return;
     }
 
-    if (editor.Selected is not { } line)
+    if (editor.Selected is null)
     {
       Note("Click a caption to change it");
       LineButtons(Add);
@@ -938,7 +938,7 @@ sealed class EditorView : Grid
     {
       // A multi-word group can be spread apart; otherwise two or more picked words can be shown
       // together.
-      if (settable) Add(SmallButton("Show one by one", "\uE8A9", "", editor.ShowPickedApart));
+      if (canShowApart) Add(SmallButton("Show one by one", "\uE8A9", "", editor.ShowPickedApart));
       else
       {
         var together = SmallButton("Show together", "\uE71B", "These words appear at the same moment", editor.ShowPickedTogether);
@@ -957,7 +957,7 @@ sealed class EditorView : Grid
       return;
     }
 
-    if (times)
+    if (canTime)
     {
       Add(SmallButton("Time words by signing along", "\uE7C9",
         "The caption plays at half speed. Press Space each time the next word is signed.",
@@ -978,7 +978,7 @@ sealed class EditorView : Grid
       LineButtons(Add);
     }
     // The note shows only when the words can't be timed and the captions carry no word times.
-    if (!times && !editor.WordTimed) Note("Captions opened from a file made elsewhere have no time for each word.");
+    if (!canTime && !editor.WordTimed) Note("Captions opened from a file made elsewhere have no time for each word.");
   }
 
   /// The buttons for the caption itself: split, join, new, delete.
@@ -1177,13 +1177,13 @@ sealed class EditorView : Grid
     if (editor.NewAt != null)
     {
       // -1 marks the draft as a new caption, which has no index yet.
-      draftId = -1;
+      draftIndex = -1;
       textBox.Text = "";
     }
     else
     {
-      draftId = editor.Selection;
-      draftTarget = editor.Selected?.Seg.Id;        // which part - when the caption's split since these words were typed, they're not written back
+      draftIndex = editor.Selection;
+      draftSegId = editor.Selected?.Seg.Id;        // which part - when the caption's split since these words were typed, they're not written back
       // The box gets "\r\n" breaks, while draftLoaded keeps the caption's own "\n".
       textBox.Text = editor.Selected?.Text.Replace("\n", "\r\n") ?? "";
       draftLoaded = editor.Selected?.Text ?? "";
@@ -1207,7 +1207,7 @@ sealed class EditorView : Grid
   {
     // Only the selected caption's own draft counts, never a new caption's (-1), and only while the
     // box has the keyboard.
-    bool stillTyping = textBox.IsKeyboardFocused && draftId is { } of && of != -1 && of == editor.Selection;
+    bool stillTyping = textBox.IsKeyboardFocused && draftIndex is { } index && index != -1 && index == editor.Selection;
     // Null when nothing differs from the loaded words, so the caption shows as saved.
     string? words = stillTyping && Draft != draftLoaded ? Draft : null;
     // When nothing changed, only the adding hint is updated and the model isn't notified.
@@ -1217,31 +1217,31 @@ sealed class EditorView : Grid
   }
 
   /// What's typed into the words box goes in as the caption's own.
-  void CommitDraft() => CommitDraftFor(draftId);
+  void CommitDraft() => CommitDraftFor(draftIndex);
 
   /// Only when what's there is still the caption it was for, the part of it, and not already what's been saved - losing
   /// the caption that's current must not write the words over another one.
   void CommitDraftFor(int? id)
   {
-    // A new caption's words are added only if a new caption is still being made. draftId is
+    // A new caption's words are added only if a new caption is still being made. draftIndex is
     // cleared first, so a second commit can't add it twice.
-    if (draftId == -1)
+    if (draftIndex == -1)
     {
       string body = textBox.Text.Replace("\r\n", "\n");
-      draftId = null;
+      draftIndex = null;
       if (editor.NewAt != null) editor.AddNew(body);
       return;
     }
     // The commit is dropped if the caption is gone, was split into another segment, was changed
     // elsewhere since loading, or already holds these words.
-    if (draftId is not { } of || of >= editor.Lines.Count || editor.Lines[of].Seg.Id != draftTarget
-      || editor.Lines[of].Text != draftLoaded || Draft == editor.Lines[of].Text) return;
+    if (draftIndex is not { } index || index >= editor.Lines.Count || editor.Lines[index].Seg.Id != draftSegId
+      || editor.Lines[index].Text != draftLoaded || Draft == editor.Lines[index].Text) return;
     // The words go in with their breaks but untrimmed, while draftLoaded takes the trimmed draft,
     // since Draft is what later commits compare with.
     string text = textBox.Text.Replace("\r\n", "\n");
     draftLoaded = Draft;
     editor.TypingText = null;
-    editor.SetText(of, text);
+    editor.SetText(index, text);
   }
 
   /// <summary>
@@ -1268,10 +1268,10 @@ sealed class EditorView : Grid
     else if (e.Key == Key.Enter && mods == ModifierKeys.None) { CommitDraft(); editor.NextOrCreate(); FocusText(); e.Handled = true; }
     else if (e.Key == Key.Delete && mods == ModifierKeys.Control)   // drops the caption
     {
-      // draftId is cleared before the caption goes, so when the selection changes, the draft has
+      // draftIndex is cleared before the caption goes, so when the selection changes, the draft has
       // nowhere to be written back to.
-      if (editor.NewAt != null) { editor.NewAt = null; draftId = null; }
-      else { draftId = null; editor.DeleteSelected(); }
+      if (editor.NewAt != null) { editor.NewAt = null; draftIndex = null; }
+      else { draftIndex = null; editor.DeleteSelected(); }
       LoadDraft();
       list.Focus();
       e.Handled = true;
@@ -1279,7 +1279,7 @@ sealed class EditorView : Grid
     else if (e.Key == Key.Escape)
     {
       // Escape throws away a new caption's words and reloads the selected caption's own.
-      if (editor.NewAt != null) { editor.NewAt = null; draftId = null; }
+      if (editor.NewAt != null) { editor.NewAt = null; draftIndex = null; }
       LoadDraft();
       editor.TypingText = null;
       list.Focus();
@@ -1314,7 +1314,7 @@ sealed class EditorView : Grid
       menu.Items.Add(learn);
       menu.Items.Add(new Separator());
     }
-    foreach (var (name, command) in new (string, System.Windows.Input.RoutedUICommand)[]
+    foreach (var (name, command) in new (string, RoutedUICommand)[]
              { ("Cut", ApplicationCommands.Cut), ("Copy", ApplicationCommands.Copy), ("Paste", ApplicationCommands.Paste) })
       menu.Items.Add(new MenuItem { Header = name, Command = command, CommandTarget = textBox });
     textBox.ContextMenu = menu;
@@ -1324,7 +1324,7 @@ sealed class EditorView : Grid
   ContextMenu SaveMenu(UIElement target)
   {
     // The menu opens below the button that was clicked.
-    var menu = new ContextMenu { PlacementTarget = target, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
+    var menu = new ContextMenu { PlacementTarget = target, Placement = PlacementMode.Bottom };
     var save = new MenuItem { Header = "Save", InputGestureText = "Ctrl+S" };
     // Each save commits the draft first, so words still in the box are saved too.
     save.Click += (_, _) => { CommitDraft(); editor.Save(window); };
@@ -1356,7 +1356,7 @@ sealed class EditorView : Grid
   /// The colour of the caption being changed, with the current one checked.
   ContextMenu ColorMenu(UIElement target)
   {
-    var menu = new ContextMenu { PlacementTarget = target, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
+    var menu = new ContextMenu { PlacementTarget = target, Placement = PlacementMode.Bottom };
     var current = editor.Selected?.Info?.Color;
     string look = EditorModel.Style.TextColor;
     foreach (var (name, hex) in CaptionStyle.LineColors)
@@ -1381,7 +1381,7 @@ sealed class EditorView : Grid
   static Popup MakePopup(UIElement target, UIElement content) => new()
   {
     PlacementTarget = target,
-    Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom,
+    Placement = PlacementMode.Bottom,
     StaysOpen = false,
     AllowsTransparency = true,
     VerticalOffset = 6,
@@ -1441,7 +1441,7 @@ sealed class EditorView : Grid
       UI.Text("Text comes back a moment after the signing, so moving all captions a little earlier usually lines them up. Undo with Ctrl+Z.", 12, color: UI.Secondary, wrap: true));
     panel.Width = 420;
     // In simple mode the shift button is hidden, so the popup hangs from the title.
-    var popup = MakePopup(Advanced ? shiftButton : (UIElement)title, panel);
+    var popup = MakePopup(Advanced ? shiftButton : title, panel);
     popup.Opened += (_, _) => amount.Focus();
     return popup;
   }
@@ -1472,7 +1472,7 @@ sealed class EditorView : Grid
       }
     }
     box.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Go(); e.Handled = true; } };
-    p = MakePopup(Advanced ? jumpButton : (UIElement)title, UI.Row(8, box, UI.Button("Go", Go, true)));
+    p = MakePopup(Advanced ? jumpButton : title, UI.Row(8, box, UI.Button("Go", Go, true)));
     p.Opened += (_, _) => { box.Focus(); box.SelectAll(); };
     return p;
   }
