@@ -29,7 +29,7 @@ public sealed class Captions
     /// Word times are stored this many seconds later than video time, so a video moment t is looked
     /// up as t + Offset.
     /// </summary>
-    [JsonPropertyName("offset")] public double Offset { get; set; } = 1.5;
+    [JsonPropertyName("offset")] public double Offset { get; set; } = CaptionStyle.DefaultOffset;
     /// <summary>
     /// Both defaults are read from Settings.Current when an instance is made, before any JSON value
     /// replaces them.
@@ -150,14 +150,14 @@ public sealed class Captions
 
         double?[] time = new double?[ws.Count];
         bool?[] join = new bool?[ws.Count];
-        bool?[] top = new bool?[ws.Count];
+        bool?[] newScreen = new bool?[ws.Count];
         // Each pair links old word i to a new word j that WordClock.Match treats as the same word;
         // the new word inherits its time, join flag and screen flag.
         foreach (var (i, j) in WordClock.Match([.. line.Select(w => w.W)], ws))
         {
             time[j] = line[i].T;
             join[j] = line[i].J;
-            top[j] = line[i].B;
+            newScreen[j] = line[i].B;
         }
         // With an equal word count, unmatched words take the time of the old word in the same
         // position, so retyping one word keeps every time.
@@ -200,7 +200,7 @@ public sealed class Captions
                 W = ws[i],
                 T = time[i] ?? segment.Start,
                 J = i > 0 ? join[i] : null,
-                B = i > 0 ? top[i] : null,
+                B = i > 0 ? newScreen[i] : null,
                 N = i > 0 && words[i].newLine ? true : null,
                 A = i == 0 ? line.FirstOrDefault()?.A?.Clone() : null,
             });
@@ -322,10 +322,10 @@ public sealed class Captions
     }
 
     /// The lines cut into short on-screen pieces, each with its own time.
-    public List<(double start, double end, int first, int end2)> Pieces(double clearAfter)
+    public List<(double start, double end, int lo, int hi)> Pieces(double clearAfter)
     {
         // Each line is cut into pieces of about 32 characters that replace each other on screen;
-        // end2 is one past a piece's last word.
+        // hi is one past a piece's last word.
         var pieces = new List<(double, double, int, int)>();
         foreach (var seg in Segments)
         {
@@ -335,18 +335,18 @@ public sealed class Captions
             var screens = new List<List<(int, int)>> { new() };
             foreach (var unit in Groups(seg.Lo, seg.Hi))
             {
-                if (Words[unit.Item1].B == true && screens[^1].Count > 0) screens.Add([]);
+                if (Words[unit.From].B == true && screens[^1].Count > 0) screens.Add([]);
                 screens[^1].Add(unit);
             }
             var cut = new List<(int, int)>();
             foreach (var page in screens)
             {
                 if (page.Count == 0) continue;
-                // Each screen is cut by character width, with nf measuring a group's words and
+                // Each screen is cut by character width, with CharWidth measuring a group's words and
                 // spaces; Cut returns indexes into the screen, which are mapped back to word
                 // indexes.
-                foreach (var (i, j) in Cut(0, page.Count, nf(page[0].Item1, page[^1].Item2),
-                    m => (int)nf(page[m].Item1, page[m].Item2)))
+                foreach (var (i, j) in Cut(0, page.Count, CharWidth(page[0].Item1, page[^1].Item2),
+                    m => (int)CharWidth(page[m].Item1, page[m].Item2)))
                     cut.Add((page[i].Item1, page[j - 1].Item2));
             }
             // A piece appears when its first word starts, never before the line or the piece
@@ -364,12 +364,12 @@ public sealed class Captions
                 if (m > k)
                 {
                     double next = m + 1 < cut.Count ? times[m + 1] : end, widths = 0;
-                    for (int i = k; i <= m; i++) widths += nf(cut[i].Item1, cut[i].Item2);
+                    for (int i = k; i <= m; i++) widths += CharWidth(cut[i].Item1, cut[i].Item2);
                     double v = times[k], w = times[k];
                     for (int i = k; i <= m; i++)
                     {
                         times[i] = v;
-                        v += (next - w) * nf(cut[i].Item1, cut[i].Item2) / widths;
+                        v += (next - w) * CharWidth(cut[i].Item1, cut[i].Item2) / widths;
                     }
                 }
                 k = m;
@@ -386,17 +386,17 @@ public sealed class Captions
     /// joins the last piece when that slot number is below the count of pieces so far, and starts a
     /// new piece otherwise.
     /// </summary>
-    public static List<(int, int)> Cut(int lo, int hi, double total, Func<int, int> count)
+    public static List<(int, int)> Cut(int lo, int hi, double total, Func<int, int> width)
     {
         // Starts with enough slots for 32 characters each: a total of 57 gives 2.
-        int unit = 32, parts = Math.Max(1, (int)Math.Ceiling(total / unit));
+        int unit = CaptionStyle.OneLineChars, parts = Math.Max(1, (int)Math.Ceiling(total / unit));
         while (true)
         {
             var cut = new List<(int, int)>();
             double done = 0;
             for (int i = lo; i < hi; i++)
             {
-                double w = count(i), c = done + w / 2;
+                double w = width(i), c = done + w / 2;
                 if (Math.Min(parts - 1, (int)(c / Math.Max(total, 0.001) * parts)) < cut.Count)
                     cut[^1] = (cut[^1].Item1, i + 1);
                 else
@@ -407,7 +407,7 @@ public sealed class Captions
             // or once there are as many slots as items; otherwise it retries with one more slot.
             // Widths 20, 15 and 20 with two slots give pieces of 20 and 36, so a third slot leaves
             // three single items.
-            if (cut.All(g => g.Item2 - g.Item1 == 1 || Enumerable.Range(g.Item1, g.Item2 - g.Item1).Sum(count) + (g.Item2 - g.Item1) - 1 <= unit) || parts >= hi - lo) return cut;
+            if (cut.All(g => g.Item2 - g.Item1 == 1 || Enumerable.Range(g.Item1, g.Item2 - g.Item1).Sum(width) + (g.Item2 - g.Item1) - 1 <= unit) || parts >= hi - lo) return cut;
             parts++;
         }
     }
@@ -420,23 +420,23 @@ public sealed class Captions
         var shown = Pieces(clearAfter).Where(p => p.start <= t).ToList();
         if (shown.Count == 0) return "";
         var piece = shown[^1];
-        if (t >= piece.Item2) return "";
-        var words = Words.Skip(piece.Item3).Take(piece.Item4 - piece.Item3).Where(w => w.T <= t).ToList();
+        if (t >= piece.end) return "";
+        var words = Words.Skip(piece.lo).Take(piece.hi - piece.lo).Where(w => w.T <= t).ToList();
         // Shows the piece's started words, or its first word when spreading put the piece on
         // screen before any of its words begin.
-        return string.Join(" ", (words.Count > 0 ? words : [Words[piece.Item3]]).Select(w => w.W));
+        return string.Join(" ", (words.Count > 0 ? words : [Words[piece.lo]]).Select(w => w.W));
     }
 
     public double LineEnd(Segment seg, double clearAfter)
     {
-        double text;
+        double result;
         if (Words[seg.Hi - 1].E is double end) return end;
         // Without an explicit end, the line stays clearAfter seconds (3 when that is 0 or less)
         // past its last word, is cut off by the next line's first word, and never ends before its
         // last word: End 10 with clearAfter 2 gives 12, or 11 if the next line starts at 11.
-        text = seg.End + (clearAfter > 0 ? clearAfter : 3);
-        if (seg.Hi < Words.Count) text = Math.Min(text, Words[seg.Hi].T);
-        return Math.Max(text, seg.End);
+        result = seg.End + (clearAfter > 0 ? clearAfter : 3);
+        if (seg.Hi < Words.Count) result = Math.Min(result, Words[seg.Hi].T);
+        return Math.Max(result, seg.End);
     }
 
     public Captions Shown(double clearAfter) => Shown(clearAfter, Settings.Current.LinesAtOnce);
@@ -475,8 +475,8 @@ public sealed class Captions
         // The line is found again by Id in fresh Segments; if it is missing, it is placed with no
         // neighbours to respect.
         int i = segs.FindIndex(s => s.Id == seg.Id);
-        var prev = i <= 0 ? (Segment?)null : segs[i - 1];
-        var next = i < 0 || i + 1 >= segs.Count ? (Segment?)null : segs[i + 1];
+        var prev = i <= 0 ? null : segs[i - 1];
+        var next = i < 0 || i + 1 >= segs.Count ? null : segs[i + 1];
         // The line may not start within 0.3 s of the previous line's start or end within 0.3 s of
         // the next line's end, so neither neighbour drops below 0.3 s; with less room than that
         // nothing changes. Previous start 10, next end 20, and 9 to 25 asked give 10.3 to 19.7.
@@ -574,7 +574,7 @@ public sealed class Captions
         // Evenly, group u of n starts at start + (end - start) * u / n, so 4 groups over 10..14
         // start at 10, 11, 12 and 13; otherwise every word starts with the line.
         for (int u = 0; u < units.Count; u++)
-            for (int k = units[u].Item1; k < units[u].Item2; k++)
+            for (int k = units[u].From; k < units[u].To; k++)
                 Words[k].T = evenly ? s + (end - s) * u / units.Count : s;
         Words[seg.Hi - 1].E = end;
     }
@@ -582,15 +582,15 @@ public sealed class Captions
     /// The words grouped together and the words placed at their own time.
     public List<(int From, int To)> Groups(int lo, int hi)
     {
-        var ends = new List<(int From, int To)>();
+        var groups = new List<(int From, int To)>();
         for (int i = lo; i < hi; i++)
         {
             // A word with J set extends the previous range, but the word at lo always opens a
             // range, even when joined.
-            if (i > lo && Words[i].J == true && ends.Count > 0) { ends[^1] = (ends[^1].Item1, i + 1); continue; }
-            ends.Add((i, i + 1));
+            if (i > lo && Words[i].J == true && groups.Count > 0) { groups[^1] = (groups[^1].From, i + 1); continue; }
+            groups.Add((i, i + 1));
         }
-        return ends;
+        return groups;
     }
 
     public void Join(int lo, int hi)
@@ -673,7 +673,7 @@ public sealed class Captions
     /// <summary>
     /// Characters of words a..b-1 plus one space between each; an empty range gives -1.
     /// </summary>
-    double nf(int a, int b) =>
+    double CharWidth(int a, int b) =>
         Words.Skip(a).Take(b - a).Sum(w => w.W.Length) + (b - a) - 1;
 
     public static List<string> Tokens(string s) =>
@@ -750,7 +750,7 @@ public sealed class Captions
         return (s.ToString(), color);
     }
 
-    (string, string?) Rolling(double time, double clearAfter)
+    (string text, string? color) Rolling(double time, double clearAfter)
     {
         // span is how long a finished line lingers: clearAfter, or 3 s when that is 0 or less.
         double t = time + Offset, span = clearAfter > 0 ? clearAfter : 3;
@@ -796,10 +796,10 @@ public sealed class Captions
         // For 0.28 s after a word starts, Since is the time since then and Previous is the rolling
         // text just before it; removing Offset and 0.001 s turns that word's time into a video
         // moment just earlier.
-        if (seen.Count > 0 && t - Words[seen[^1]].T < 0.28)
+        if (seen.Count > 0 && t - Words[seen[^1]].T < RollState.Glide)
         {
             st.Since = t - Words[seen[^1]].T;
-            st.Previous = Rolling(Words[seen[^1]].T - Offset - 0.001, clearAfter).Item1;
+            st.Previous = Rolling(Words[seen[^1]].T - Offset - 0.001, clearAfter).text;
         }
         return st;
     }
@@ -1064,9 +1064,9 @@ public sealed class Captions
         return [.. Pieces(clearAfter).Select(p =>
         {
             // Each piece takes the LineInfo of the line holding its first word.
-            var seg = segs.LastOrDefault(s => s.Id <= p.first, new(-1, 0, 0, ""));
+            var seg = segs.LastOrDefault(s => s.Id <= p.lo, new(-1, 0, 0, ""));
             return new Cue(Math.Max(0, p.start - Offset), Math.Max(p.end - Offset, Math.Max(0, p.start - Offset) + 0.3),
-                string.Join(" ", Words.Skip(p.first).Take(p.end2 - p.first).Select(w => w.W)),
+                string.Join(" ", Words.Skip(p.lo).Take(p.hi - p.lo).Select(w => w.W)),
                 seg.Id >= 0 ? Words[seg.Id].A : null);
         })];
     }
@@ -1114,7 +1114,7 @@ public sealed class Captions
             // is used only with a supplied header, because the built header defines only Default.
             var f = c.Info?.AssFields ?? new Dictionary<string, string>();
             string F(string k, string d) => f.TryGetValue(k, out var v) ? v : d;
-            string style_ = header != null ? c.Info?.AssStyle ?? "Default" : "Default";
+            string styleName = header != null ? c.Info?.AssStyle ?? "Default" : "Default";
             string tags = c.Info?.AssTags ?? "";
             // The line colour goes before the line's own override tags.
             if (c.Info?.Color is { } col) tags = "\\c" + AssColor(col) + tags;
@@ -1122,8 +1122,8 @@ public sealed class Captions
             // the ASS \N break.
             string text = c.Text.Replace("{", "(").Replace("}", ")").Replace("\n", "\\N");
             // Text is the last field, so commas in it do not split fields.
-            var fields = new[] { F("Layer", "0"), TranscriptWriter.Stamp(c.Start), TranscriptWriter.Stamp(c.End),
-                style_, F("Name", ""), F("MarginL", "0"), F("MarginR", "0"), F("MarginV", "0"), F("Effect", ""),
+            var fields = new[] { F("Layer", "0"), TranscriptWriter.AssStamp(c.Start), TranscriptWriter.AssStamp(c.End),
+                styleName, F("Name", ""), F("MarginL", "0"), F("MarginR", "0"), F("MarginV", "0"), F("Effect", ""),
                 (tags.Length == 0 ? "" : "{" + tags + "}") + text };
             s.Append("Dialogue: ").Append(string.Join(",", fields)).Append('\n');
         }
@@ -1144,7 +1144,7 @@ public sealed class Captions
     {
         int size = (int)s.FontSize(w, h);
         // Style lines take the colour without its closing &.
-        string text = AssColor(s.TextColor).TrimEnd('&');
+        string textColor = AssColor(s.TextColor).TrimEnd('&');
         // Boxed output uses BorderStyle 3, an opaque box; otherwise it uses 1, an outline with a
         // shadow.
         bool boxed = s.Placement == Placement.Bar || s.Background == Background.Box;
@@ -1152,7 +1152,7 @@ public sealed class Captions
         // background, and is half clear otherwise.
         string box = AssColor(s.BoxColor, boxed ? 1 - (s.Placement == Placement.Bar ? 1 : s.BoxOpacity) : 0.5).TrimEnd('&');
         string border = boxed ? box : "&H00000000";
-        int style = boxed ? 3 : 1;
+        int borderStyle = boxed ? 3 : 1;
         // Sizes scale with the font: at size 40 a box pads 6, an outline is 3, a shadow is 2 and
         // the margins are 36.
         int outline = boxed ? Math.Max(2, size / 6) : s.Background == Background.Outline ? Math.Max(2, size / 12) : 0;
@@ -1177,7 +1177,7 @@ public sealed class Captions
 
             [V4+ Styles]
             Format: Name, Fontname, Fontsize, PrimaryColour, SecondaryColour, OutlineColour, BackColour, Bold, Italic, Underline, StrikeOut, ScaleX, ScaleY, Spacing, Angle, BorderStyle, Outline, Shadow, Alignment, MarginL, MarginR, MarginV, Encoding
-            Style: Default,{s.AssFontName},{size},{text},&H000000FF,{border},{box},{(s.Bold ? -1 : 0)},0,0,0,100,100,0,0,{style},{outline},{shadow},{align},{margin},{margin},{margin},1
+            Style: Default,{s.AssFontName},{size},{textColor},&H000000FF,{border},{box},{(s.Bold ? -1 : 0)},0,0,0,100,100,0,0,{borderStyle},{outline},{shadow},{align},{margin},{margin},{margin},1
 
             [Events]
             Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text

@@ -42,7 +42,7 @@ public static class TranscriptWriter
         sb.Append($"Style: Default,Arial,{fontSize},&H00FFFFFF,&H000000FF,&H00000000,&H80000000,-1,0,0,0,100,100,0,0,1,3,1,2,40,40,{marginV},1\n\n");
         sb.Append("[Events]\nFormat: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text\n");
         foreach (var cue in cues)
-            sb.Append($"Dialogue: 0,{Stamp(cue.Start)},{Stamp(cue.End)},Default,,0,0,0,,{AssText(cue.Text)}\n");
+            sb.Append($"Dialogue: 0,{AssStamp(cue.Start)},{AssStamp(cue.End)},Default,,0,0,0,,{AssText(cue.Text)}\n");
         return sb.ToString();
     }
 
@@ -72,7 +72,7 @@ public static class TranscriptWriter
         return string.Join("\n", paragraphs) + "\n";
     }
 
-    public static string Stamp(double t)
+    public static string AssStamp(double t)
     {
         // ASS uses centiseconds and an unpadded hour: 3725.4567 s becomes 372546 cs, giving
         // "1:02:05.46".

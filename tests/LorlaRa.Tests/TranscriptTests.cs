@@ -121,7 +121,7 @@ public class TranscriptTests
     public void TimesFormatForEachUse(double t, string srt, string ass, string clock)
     {
         Assert.Equal(srt, TranscriptWriter.SrtStamp(t));
-        Assert.Equal(ass, TranscriptWriter.Stamp(t));
+        Assert.Equal(ass, TranscriptWriter.AssStamp(t));
         Assert.Equal(clock, TranscriptWriter.Clock(t));
     }
 
