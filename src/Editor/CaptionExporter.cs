@@ -109,8 +109,7 @@ static class CaptionExporter
             // from "h264_mf" through "-hw_encoding 0", resuming at "-pix_fmt". Changing the option
             // list above means rechecking that count.
             var vi = Array.IndexOf(args, "h264_mf");
-            List<string> fb = [.. args[..vi], "libx264", "-preset", "veryfast", "-crf", "18", .. args[(vi + 7)..]];
-            args = [.. fb];
+            args = [.. args[..vi], "libx264", "-preset", "veryfast", "-crf", "18", .. args[(vi + 7)..]];
             args[Array.IndexOf(args, "aac_mf")] = "aac";
         }
         foreach (var a in args)

@@ -118,12 +118,12 @@ public static class CaptionFile
                 // intact. Lines with too few fields, or with no Start, End or Text column, are
                 // skipped.
                 var f = line[9..].TrimStart(' ').Split(',', format.Count);
-                int I(string n) => format.IndexOf(n);
-                if (f.Length != format.Count || I("Start") < 0 || I("End") < 0 || I("Text") < 0)
+                int Column(string n) => format.IndexOf(n);
+                if (f.Length != format.Count || Column("Start") < 0 || Column("End") < 0 || Column("Text") < 0)
                     continue;
-                if (ParseTime(f[I("Start")]) is not { } start || ParseTime(f[I("End")]) is not { } end)
+                if (ParseTime(f[Column("Start")]) is not { } start || ParseTime(f[Column("End")]) is not { } end)
                     continue;
-                var body = f[I("Text")];
+                var body = f[Column("Text")];
                 // leading override blocks: color, then everything else kept verbatim for export
                 var head = "";
                 // Joins every override block at the start of the text: "{\b1}{\c&H0000FF&}Hi"
@@ -142,11 +142,11 @@ public static class CaptionFile
                     head = head.Remove(pc.Index, pc.Length);
                 }
                 info.AssTags = head.Length == 0 ? null : head;
-                var iStyle = I("Style");
+                var iStyle = Column("Style");
                 if (iStyle >= 0) info.AssStyle = f[iStyle].Trim();
                 var fields = new Dictionary<string, string>();
                 foreach (var n in new[] { "Layer", "Name", "MarginL", "MarginR", "MarginV", "Effect" })
-                    if (I(n) is var i && i >= 0)
+                    if (Column(n) is var i && i >= 0)
                         fields[n] = f[i];
                 info.AssFields = fields;
                 // Override blocks left anywhere in the text are dropped, and the line-break and
@@ -194,11 +194,11 @@ public static class CaptionFile
         // Negatives are clamped to zero, then the time is rounded to whole centiseconds. 3723.456
         // s gives 372346 and prints as "1:02:03.46"; under an hour the hour part is left out, as
         // "2:03.46".
-        var ms = (long)Math.Round(Math.Max(0, t) * 100); // centiseconds
-        var h = ms / 360000;
-        var m = (ms / 6000) % 60;
-        var s = (ms / 100) % 60;
-        var cs = ms % 100;
+        var centis = (long)Math.Round(Math.Max(0, t) * 100);
+        var h = centis / 360000;
+        var m = (centis / 6000) % 60;
+        var s = (centis / 100) % 60;
+        var cs = centis % 100;
         return h > 0 ? $"{h}:{m:00}:{s:00}.{cs:00}" : $"{m}:{s:00}.{cs:00}";
     }
 

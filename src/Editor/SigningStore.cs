@@ -42,14 +42,14 @@ public static class SigningStore
         catch (Exception) { return null; }
     }
 
-    public static void Save(List<(double A, double B)> spans, string video)
+    public static void Save(List<(double Start, double End)> spans, string video)
     {
         if (FileFor(video) is not { } f) return;
-        try { File.WriteAllText(f, JsonSerializer.Serialize(spans.Select(s => new[] { s.A, s.B }))); }
+        try { File.WriteAllText(f, JsonSerializer.Serialize(spans.Select(s => new[] { s.Start, s.End }))); }
         catch (Exception) { }
     }
 
-    public static List<(double A, double B)> Load(string video)
+    public static List<(double Start, double End)> Load(string video)
     {
         try
         {

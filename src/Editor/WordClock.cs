@@ -68,14 +68,14 @@ public sealed class WordClock
         // 3.
         for (var j = 0; j < words.Count; j++)
         {
-            if (k < aligned.Count && aligned[k].Item2 == j)
+            if (k < aligned.Count && aligned[k].B == j)
             {
                 // The word didn't change; its clock doesn't either.
-                result.Add(new Word(words[j], stale[aligned[k].Item1].T));
-                u = aligned[k].Item1 + 1;
+                result.Add(new Word(words[j], stale[aligned[k].A].T));
+                u = aligned[k].A + 1;
                 k++;
             }
-            else if (u < stale.Count && (k >= aligned.Count || u < aligned[k].Item1))
+            else if (u < stale.Count && (k >= aligned.Count || u < aligned[k].A))
             {
                 result.Add(new Word(words[j], stale[u].T));
                 u++;
@@ -99,9 +99,9 @@ public sealed class WordClock
     {
         // Words that differ only in punctuation or case are the same word.
         static string Key(string s) => new(s.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
-        var out_ = new List<(int, int)>();
+        var pairs = new List<(int, int)>();
         if (a.Count == 0 || b.Count == 0)
-            return out_;
+            return pairs;
         var x = a.Select(Key).ToList();
         var y = b.Select(Key).ToList();
 
@@ -118,7 +118,7 @@ public sealed class WordClock
         {
             if (x[i] == y[j])
             {
-                out_.Add((i, j));
+                pairs.Add((i, j));
                 i++;
                 j++;
             }
@@ -127,6 +127,6 @@ public sealed class WordClock
             else
                 j++;
         }
-        return out_;
+        return pairs;
     }
 }

@@ -22,7 +22,6 @@ public sealed class FrameGrabber : IDisposable
     /// NaN means the reader's position is unknown, which forces a seek.
     /// </summary>
     private double position = double.NaN;
-    private double frameRate = 30;
     private volatile bool disposed;
 
     public FrameGrabber(string path)
@@ -44,10 +43,9 @@ public sealed class FrameGrabber : IDisposable
                 {
                     if (disposed) return null;
                     reader ??= VideoReader.Open(Path!);
-                    frameRate = reader.FrameRate;
                     // Half a frame of tolerance: at 30 fps, a frame up to about 0.0167 s before
                     // the target counts as the target.
-                    double margin = 0.5 / frameRate;
+                    double margin = 0.5 / reader.FrameRate;
                     // Example: position 10.0 and target 11.2 decodes forward; a target within the
                     // margin after the position, behind it, or 3 s or more ahead seeks, since the
                     // frame at the position is then the one.

@@ -161,7 +161,7 @@ public sealed class TranscriptRecorder
         // readable but feels like a caption generator rather than a planner.
         List<Chunk> result = [];
         var sentence = new StringBuilder();
-        int sentenceStart = 0, index = 0;
+        int sentenceStart = 0;
 
         void FlushSentence()
         {
@@ -205,11 +205,10 @@ public sealed class TranscriptRecorder
             {
                 // Leading spaces are skipped without being appended, so sentenceStart always
                 // points at the sentence's first visible character.
-                sentenceStart = index;
-                if (c == ' ') { index++; continue; }
+                sentenceStart = i;
+                if (c == ' ') continue;
             }
             sentence.Append(c);
-            index++;
             // A sentence ends at '.', '?' or '!' followed by whitespace or the end of text, so
             // "3.5" does not split.
             if (".?!".Contains(c) && (i + 1 == text.Length || char.IsWhiteSpace(text[i + 1])))

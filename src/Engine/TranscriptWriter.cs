@@ -35,7 +35,7 @@ public static class TranscriptWriter
         int fontSize = Math.Max(24, (int)(height * 0.055));
         int marginV = Math.Max(20, (int)(height * 0.05));
         var sb = new StringBuilder();
-        sb.Append($"[Script Info]\n; Made by LorlaRa\n");
+        sb.Append("[Script Info]\n; Made by LorlaRa\n");
         sb.Append($"Title: {title}\nScriptType: v4.00+\nPlayResX: {width}\nPlayResY: {height}\nWrapStyle: 0\nScaledBorderAndShadow: yes\n\n");
         sb.Append("[V4+ Styles]\n");
         sb.Append("Format: Name, Fontname, Fontsize, PrimaryColour, SecondaryColour, OutlineColour, BackColour, Bold, Italic, Underline, StrikeOut, ScaleX, ScaleY, Spacing, Angle, BorderStyle, Outline, Shadow, Alignment, MarginL, MarginR, MarginV, Encoding\n");
@@ -90,7 +90,7 @@ public static class TranscriptWriter
 
     public static List<string> Sentences(string text)
     {
-        var out1 = new List<string>();
+        var sentences = new List<string>();
         var cur = new StringBuilder();
         for (int i = 0; i < text.Length; i++)
         {
@@ -100,14 +100,14 @@ public static class TranscriptWriter
             if (".?!".Contains(text[i]) && (i + 1 == text.Length || char.IsWhiteSpace(text[i + 1])))
             {
                 string s = cur.ToString().Trim();
-                if (s.Length > 0) out1.Add(s);
+                if (s.Length > 0) sentences.Add(s);
                 cur.Clear();
             }
         }
         {
             string r = cur.ToString().Trim();
-            if (r.Length > 0) out1.Add(r);
+            if (r.Length > 0) sentences.Add(r);
         }
-        return out1;
+        return sentences;
     }
 }

@@ -51,7 +51,7 @@ public class StoreTests
         File.WriteAllText(video, "video");
         SigningStore.Save([(0, 1)], video);
         File.WriteAllText(Directory.GetFiles(Path.Combine(data.Path, "Signing")).Single(), file);
-        Assert.Equal(spans, string.Join(" ", SigningStore.Load(video).Select(s => $"{s.A}-{s.B}")));
+        Assert.Equal(spans, string.Join(" ", SigningStore.Load(video).Select(s => $"{s.Start}-{s.End}")));
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public sealed class TestServer
     public string Folder { get; } = Directory.CreateTempSubdirectory("lorlara-server-").FullName;
     public string AccountsFile => Path.Combine(Folder, "accounts.json");
     public string ReleaseFile => Path.Combine(Folder, "release.json");
-    public string InstallerFile => Path.Combine(Folder, "LorlaRa-1.1.0-setup.exe");
+    public string InstallerFile => Path.Combine(Folder, $"LorlaRa-{ReleaseVersion}-setup.exe");
     readonly Process process;
     int accounts;
 
