@@ -5,7 +5,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace LorlaRa.Views;
 
@@ -32,13 +31,13 @@ internal static class Dialogs
         var owner = Application.Current?.MainWindow;
         var dialog = new Window
         {
-            Title = "LorlaRa",
+            Title = AppInfo.Name,
             Width = 460,
             SizeToContent = SizeToContent.Height,
             ResizeMode = ResizeMode.NoResize,
             WindowStartupLocation = owner is not null
                 ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-            Background = new SolidColorBrush(Color.FromRgb(36, 36, 40)),
+            Background = UI.CardBackground,
             ShowInTaskbar = false,
             Icon = UI.AppIcon,
         };
@@ -97,7 +96,7 @@ internal static class Dialogs
             SizeToContent = SizeToContent.Height,
             ResizeMode = ResizeMode.NoResize,
             WindowStartupLocation = owner.IsVisible ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
-            Background = new SolidColorBrush(Color.FromRgb(36, 36, 40)),
+            Background = UI.CardBackground,
             ShowInTaskbar = false,
             Icon = UI.AppIcon,
         };

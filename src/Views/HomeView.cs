@@ -1,7 +1,7 @@
 /*
  * Builds the start screen: a centred heading over two side-by-side cards. One card picks or takes
  * a video to transcribe, and the other opens a video with its captions for editing. HomeView lays
- * out the screen, UniformGrid2 splits the row into two equal columns with a fixed gap, and
+ * out the screen, TwoColumnGrid splits the row into two equal columns with a fixed gap, and
  * StartCard builds each card with its button and drop target. Neither card does the work itself. A
  * click runs the action the card was given, and a drop passes the file paths to window.Dropped
  * with a flag that tells the two cards apart.
@@ -50,7 +50,7 @@ sealed class HomeView : Grid
 
         // With the 22-unit gap and MaxWidth 900, each card is at most (900 − 22) / 2 = 439 units
         // wide.
-        var row = new UniformGrid2(22, transcribe, edit) { MaxWidth = 900 };
+        var row = new TwoColumnGrid(22, transcribe, edit) { MaxWidth = 900 };
 
         var stack = UI.Stack(26, new UIElement[] { UI.Stack(6, heading, note), row });
         stack.VerticalAlignment = VerticalAlignment.Center;
@@ -63,13 +63,13 @@ sealed class HomeView : Grid
 /// Two equal columns with a gap between them: the star columns share out whatever width
 /// they are given.
 /// </summary>
-sealed class UniformGrid2 : Grid
+sealed class TwoColumnGrid : Grid
 {
     /// <summary>
     /// Column 1 is the fixed gap. The elements a and b go in columns 0 and 2, whose default star
     /// widths split the remaining width evenly.
     /// </summary>
-    public UniformGrid2(double gap, UIElement a, UIElement b)
+    public TwoColumnGrid(double gap, UIElement a, UIElement b)
     {
         ColumnDefinitions.Add(new ColumnDefinition());                      // star: shares what is left
         ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(gap) });
@@ -84,7 +84,7 @@ sealed class UniformGrid2 : Grid
 /// <summary>One of the two start actions: an icon, a title, a usable button and a drop zone.</summary>
 static class StartCard
 {
-    public static Border Build(string glyph, string title, string detail, string button,
+    public static Border Build(string glyph, string title, string detail, string buttonText,
         string hint, Action action, Action<string[]> onDrop)
     {
         var icon = UI.Glyph(glyph, 46, UI.Blue);
@@ -96,7 +96,7 @@ static class StartCard
         about.MaxWidth = 330;
         about.HorizontalAlignment = HorizontalAlignment.Center;
 
-        var choose = UI.Button(button, action, true);
+        var choose = UI.Button(buttonText, action, true);
         choose.FontSize = 15;
         choose.Padding = new Thickness(20, 9, 20, 9);
         choose.HorizontalAlignment = HorizontalAlignment.Center;

@@ -100,7 +100,7 @@ sealed class SettingsWindow : Window
         lagLabel.TextAlignment = TextAlignment.Center;
         Button Step(double d)
         {
-            var b = UI.Button(d < 0 ? "−" : "+", () =>
+            return UI.Button(d < 0 ? "−" : "+", () =>
             {
                 // Rounds to the nearest quarter before clamping. From 1.5, + gives 1.75. An
                 // off-grid 1.3 with + gives 1.55 × 4 = 6.2, rounded to 6, so 1.5. At 4, + gives
@@ -109,7 +109,6 @@ sealed class SettingsWindow : Window
                 s.Save();
                 lagLabel.Text = $"{s.LagSeconds:0.00} s";
             });
-            return b;
         }
 
         var linesAtOnce = Toggle("Show each line all at once",
@@ -284,14 +283,14 @@ sealed class SettingsWindow : Window
             else if (u.State != Updates.Kind.Downloading)
                 rows.Add(UI.Row(0, UI.Button($"Download version {r.Version}", () => u.Download())));
         }
-        else rows.Add(Labeled("Latest", UI.Text(u.LastChecked is { } t ? "You're up to date" : "Not checked yet", 14)));
+        else rows.Add(Labeled("Latest", UI.Text(u.LastChecked != null ? "You're up to date" : "Not checked yet", 14)));
 
         // Declared before it is assigned so the click lambda can pass its own button to UI.Busy.
         Button? check = null;
         check = UI.Button("Check now", () => UI.Busy(check!, u.Check));
         // The last check time uses the culture's short time pattern, t.
         rows.Add(UI.Row(10,
-            u.LastChecked is { } t2 ? UI.Text($"Checked {t2:t}", 13, null, UI.Secondary, false) : null,
+            u.LastChecked is { } t ? UI.Text($"Checked {t:t}", 13, null, UI.Secondary, false) : null,
             null,
             check));
         var section = UI.Panel(UI.Stack(14, rows.ToArray()), 16);

@@ -24,7 +24,6 @@ namespace LorlaRa.Views;
 internal sealed class TranscribeView : Grid
 {
     private readonly AppModel model;
-    private readonly EditorModel editor;
     private readonly MainWindow window;
 
     // Before there is a video at all.
@@ -63,7 +62,6 @@ internal sealed class TranscribeView : Grid
     public TranscribeView(AppModel model, EditorModel editor, MainWindow window)
     {
         this.model = model;
-        this.editor = editor;
         this.window = window;
 
         // The start card's button and drop target both go through the model or window, so choosing
@@ -122,8 +120,7 @@ internal sealed class TranscribeView : Grid
         saveButton = UI.Button("Save", () => model.Save(CaptionFile.Format.Txt, window), glyph: "\uE74E",
             tip: "Save the transcript as text (Ctrl+S). Open the menu for .srt or .ass caption files.");
 
-        var saveMenu = new Button { Content = UI.Glyph("\uE70D", 11), Padding = new Thickness(8, 9, 8, 9), ToolTip = "More ways to save" };
-        saveMenuButton = saveMenu;
+        saveMenuButton = new Button { Content = UI.Glyph("\uE70D", 11), Padding = new Thickness(8, 9, 8, 9), ToolTip = "More ways to save" };
         // A new menu is built on every click, so its items always reflect the current model.
         saveMenuButton.Click += (_, _) => SaveMenu().IsOpen = true;
         saveGroup = new Grid();
@@ -136,7 +133,7 @@ internal sealed class TranscribeView : Grid
         settingsButton = UI.Button("Settings", () => SettingsWindow.Open(model, window), glyph: "\uE713");
 
         // A dot on the gear button when there is an update notice.
-        var dot = new Border
+        settingsDot = new Border
         {
             Width = 11, Height = 11, CornerRadius = new CornerRadius(5.5),
             Background = UI.Blue,
@@ -145,7 +142,6 @@ internal sealed class TranscribeView : Grid
             IsHitTestVisible = false,
             Visibility = Visibility.Collapsed
         };
-        settingsDot = dot;
         // The dot sits in the same grid cell as the gear button. Its negative margin pushes it
         // past the button's top-right corner, and with hit testing off, clicks land on the button
         // underneath.
@@ -272,19 +268,19 @@ internal sealed class TranscribeView : Grid
         switch (model.Run)
         {
             case RunState.Running:
-                Had(Drive("Pause", "\uE769", model.Pause));
-                Had(UI.Button("Stop", model.Stop, glyph: "\uE71A", tip: "Stop transcribing (Ctrl+.)"));
+                AddPlayButton(RunButton("Pause", "\uE769", model.Pause));
+                AddPlayButton(UI.Button("Stop", model.Stop, glyph: "\uE71A", tip: "Stop transcribing (Ctrl+.)"));
                 break;
             case RunState.Paused:
-                Had(Drive("Resume", "\uE768", model.Resume));
-                Had(UI.Button("Stop", model.Stop, glyph: "\uE71A", tip: "Stop transcribing (Ctrl+.)"));
+                AddPlayButton(RunButton("Resume", "\uE768", model.Resume));
+                AddPlayButton(UI.Button("Stop", model.Stop, glyph: "\uE71A", tip: "Stop transcribing (Ctrl+.)"));
                 break;
             case RunState.Finishing:
                 // Finishing shows a disabled placeholder with no action, so nothing can be started
                 // or stopped until the model leaves that state.
-                var finishing = Drive("Finishing…", "\uE916", () => { }, false);
+                var finishing = RunButton("Finishing…", "\uE916", () => { }, false);
                 finishing.IsEnabled = false;
-                Had(finishing);
+                AddPlayButton(finishing);
                 break;
             default:
                 // A Ready run, or any state with no transcript, gets the accent Start button. The
@@ -292,14 +288,14 @@ internal sealed class TranscribeView : Grid
                 // produced nothing.
                 if (model.Run == RunState.Idle || !model.HasTranscript)
                 {
-                    var start = Drive(model.Run == RunState.Idle ? "Start" : "Start again", "\uE768", model.Start);
+                    var start = RunButton(model.Run == RunState.Idle ? "Start" : "Start again", "\uE768", model.Start);
                     // Start needs a loaded video and a ready recognition model, and no video may
                     // be loading.
                     start.IsEnabled = model.Video != null && model.ModelReady && model.LoadingVideo == null;
                     start.ToolTip = model.ModelReady ? "Play the video and transcribe the signing (Enter)" : "Sign recognition is getting ready";
                     // Lets the "getting ready" tip appear while the button is disabled.
                     ToolTipService.SetShowOnDisabled(start, true);
-                    Had(start);
+                    AddPlayButton(start);
                 }
                 else
                 {
@@ -307,7 +303,7 @@ internal sealed class TranscribeView : Grid
                     // checks only ModelReady.
                     var again = UI.Button("Start again", model.Start, glyph: "\uE72C");
                     again.IsEnabled = model.ModelReady;
-                    Had(again);
+                    AddPlayButton(again);
                 }
                 break;
         }
@@ -317,7 +313,7 @@ internal sealed class TranscribeView : Grid
     /// Every button after the first gets a 12-pixel left gap, so the row stays evenly spaced
     /// whatever the run state adds.
     /// </summary>
-    private void Had(Button button)
+    private void AddPlayButton(Button button)
     {
         if (playButtons.Children.Count > 0) button.Margin = new Thickness(12, 0, 0, 0);
         playButtons.Children.Add(button);
@@ -327,7 +323,7 @@ internal sealed class TranscribeView : Grid
     /// The large bold run button style, also reachable from elsewhere in the assembly. It uses the
     /// accent style unless accent is false.
     /// </summary>
-    internal static Button Drive(string text, string glyph, Action action, bool accent = true)
+    internal static Button RunButton(string text, string glyph, Action action, bool accent = true)
     {
         var button = UI.Button(text, action, accent, glyph);
         button.FontWeight = FontWeights.Bold;

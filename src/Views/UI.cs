@@ -185,18 +185,18 @@ internal static class UI
         // LastChildFill is off so the last right-docked item keeps its own width instead of
         // stretching across the gap.
         var row = new DockPanel { LastChildFill = false };
-        var right = new System.Collections.Generic.List<UIElement>();
-        bool right_side = false;
+        var right = new List<UIElement>();
+        bool rightSide = false;
         foreach (var item in items)
         {
             if (item == null)
             {
                 // The first null moves every later item into the right group; any further nulls
                 // change nothing.
-                right_side = true;
+                rightSide = true;
                 continue;
             }
-            if (right_side)
+            if (rightSide)
             {
                 right.Add(item);
                 continue;
