@@ -67,7 +67,7 @@ public sealed class CaptionStyle
     ];
 
     /// <summary>Text-colour swatches.</summary>
-    public static readonly (string Label, string Hex)[] LineColors =
+    public static readonly (string Label, string? Hex)[] LineColors =
     [
         ("Look's color", null), // null: the look's own
         ("White", "FFFFFF"), ("Yellow", "FFD60A"), ("Cyan", "64D2FF"),
@@ -225,8 +225,8 @@ public static class CaptionRenderer
         return rows;
     }
 
-    public static BitmapSource Image(string text, CaptionStyle style, double videoW, double videoH,
-        string color = null, RollState roll = null)
+    public static BitmapSource? Image(string text, CaptionStyle style, double videoW, double videoH,
+        string? color = null, RollState? roll = null)
     {
         if (videoW < 2 || videoH < 2)
             return null;
