@@ -11,7 +11,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using System.Windows.Media;
 using System.Windows.Threading;
 using LorlaRa.Engine;
 using System.Windows;
@@ -340,11 +339,9 @@ internal sealed class AppModel
     /// <summary>Draws a frame into the picture; a new size makes a new bitmap, which the stage is told of.</summary>
     private void ShowPicture(VideoFrame f)
     {
-        if (f.Width > 1280) f = f.Scaled(1280, int.MaxValue);
-        bool fresh = Picture is null || Picture.PixelWidth != f.Width || Picture.PixelHeight != f.Height;
-        if (fresh) Picture = new WriteableBitmap(f.Width, f.Height, 96, 96, PixelFormats.Bgra32, null);
-        Picture!.WritePixels(new Int32Rect(0, 0, f.Width, f.Height), f.Pixels, f.Stride, 0);
-        if (fresh) NotifyChanged();
+        var shown = Picture;
+        Picture = EditorModel.DrawFrame(Picture, f);
+        if (Picture != shown) NotifyChanged();
     }
 
     /// <summary>Runs start at the playhead from now on; an end before it is dropped.</summary>

@@ -634,16 +634,23 @@ internal sealed class EditorModel
     /// <summary>Show a picture from the decoder, drawing into the same bitmap while the size stays the same.</summary>
     private void ShowPicture(VideoFrame f)
     {
+        Frame = DrawFrame(Frame, f);
+        // Raised for both a new bitmap and a redraw into the old one, so the view repaints.
+        FrameChanged?.Invoke();
+    }
+
+    /// <summary>Draws a frame into the bitmap, or into a new one when there is none of its size.</summary>
+    internal static WriteableBitmap DrawFrame(WriteableBitmap? bitmap, VideoFrame f)
+    {
         // Frames wider than 1280 pixels are brought down; smaller ones are drawn as they came.
         if (f.Width > 1280) f = f.Scaled(1280, int.MaxValue);
         // New picture, new pixel size: replace it. Same size: draw the new frame into the
         // existing bitmap, keeping it rather than dropping it as regenerated.
-        if (Frame is null || Frame.PixelWidth != f.Width || Frame.PixelHeight != f.Height)
-            Frame = new WriteableBitmap(f.Width, f.Height, 96, 96, PixelFormats.Bgra32, null);
+        if (bitmap is null || bitmap.PixelWidth != f.Width || bitmap.PixelHeight != f.Height)
+            bitmap = new WriteableBitmap(f.Width, f.Height, 96, 96, PixelFormats.Bgra32, null);
         // Written with the frame's own stride, so row padding in the decoder's buffer is skipped.
-        Frame.WritePixels(new System.Windows.Int32Rect(0, 0, f.Width, f.Height), f.Pixels, f.Stride, 0);
-        // Raised for both a new bitmap and a redraw into the old one, so the view repaints.
-        FrameChanged?.Invoke();
+        bitmap.WritePixels(new System.Windows.Int32Rect(0, 0, f.Width, f.Height), f.Pixels, f.Stride, 0);
+        return bitmap;
     }
 
     /// <summary>
