@@ -396,13 +396,7 @@ internal sealed partial class Transcriber(Account account) : IDisposable
             if (!refused) outgoing.Writer.TryWrite((run, "{\"end\":true}"));
         }
         await Task.WhenAny(done.Task, Task.Delay(FinalWait));
-        ClientWebSocket? ws;
-        lock (gate)
-        {
-            running = false;
-            ws = socket;
-            socket = null;
-        }
+        var ws = TakeSocket();
         Reconnecting = false;
         if (ws != null) await Close(ws);
         Changed?.Invoke();
@@ -473,6 +467,18 @@ internal sealed partial class Transcriber(Account account) : IDisposable
         };
     }
 
+    /// <summary>Ends the run and takes the socket from it, for the caller to close.</summary>
+    private ClientWebSocket? TakeSocket()
+    {
+        lock (gate)
+        {
+            running = false;
+            var ws = socket;
+            socket = null;
+            return ws;
+        }
+    }
+
     /// <summary>The transcript as captions for the editor.</summary>
     public Captions EditorCaptions(double lag) =>
         Captions.Transcribed(Recorder.AllSnapshots, lag);
@@ -481,13 +487,7 @@ internal sealed partial class Transcriber(Account account) : IDisposable
     public void Dispose()
     {
         closing.Cancel();
-        ClientWebSocket? ws;
-        lock (gate)
-        {
-            running = false;
-            ws = socket;
-            socket = null;
-        }
+        var ws = TakeSocket();
         ws?.Abort();
         ws?.Dispose();
         outgoing.Writer.TryComplete();
